@@ -1,0 +1,77 @@
+using System.Collections.Generic;
+using System.Web;
+using PelreVel;
+
+namespace KeyServer
+{
+    public class HkpRequest
+    {
+        public HkpRequest(HttpContext cont)
+        {
+            HttpHelper helper = new HttpHelper(cont);
+            Search = helper.GetParameter("search");
+            Op = helper.GetParameter("op");
+            MachineReadable = helper.HasOption("mr");
+            Exact = helper.GetParameter("exact") == "on";
+            ShowFingerprint = helper.GetParameter("fingerprint") == "on";
+            NoModification = helper.HasOption("nm");
+        }
+
+        public HkpRequest(string search, string op, bool exact, bool nm, bool mr = true, bool fingerprint = true)
+        {
+            Search = search;
+            Op = op;
+            Exact = exact;
+            NoModification = nm;
+            MachineReadable = mr;
+            ShowFingerprint = fingerprint;
+        }
+
+        public HkpRequest(HkpRequest original)
+        {
+            Search = original.Search;
+            Op = original.Op;
+            MachineReadable = original.MachineReadable;
+            Exact = original.Exact;
+            ShowFingerprint = original.ShowFingerprint;
+            NoModification = original.NoModification;
+        }
+
+        public string Search { get; protected set; }
+
+        public string Op { get; protected set; }
+
+        public bool MachineReadable { get; protected set; }
+
+        public bool Exact { get; protected set; }
+
+        public bool ShowFingerprint { get; protected set; }
+
+        public bool NoModification { get; protected set; }
+
+        public bool IsValid()
+        {
+            return Op != null && Search != null;
+        }
+    }
+
+    public class HkpRequestIndex : HkpRequest
+    {
+        public HkpRequestIndex(HkpRequest original, List<PrimaryKey> keys) : base(original)
+        {
+            Keys = keys;
+        }
+
+        public List<PrimaryKey> Keys { get; protected set; }
+    }
+
+    public class HkpRequestGet : HkpRequest
+    {
+        public HkpRequestGet(HkpRequest original, string keyBlock) : base(original)
+        {
+            KeyBlock = keyBlock;
+        }
+
+        public string KeyBlock { get; protected set; }
+    }
+}
