@@ -346,8 +346,8 @@ namespace PelreVel
         /// <summary>
         /// Placeholder in the localized import messages, replaced with the key name and ID.
         /// </summary>
-        private const string FirstPlaceHolder = @"{%1}";
-        private const string SecondPlaceHolder = @"{%2}";
+        private const string FirstPlaceHolder = @"{0}";
+        private const string SecondPlaceHolder = @"{1}";
         public const string cHtmlMail_FileName = "pgpexch.htm";
 
         /// <summary>
@@ -1046,7 +1046,7 @@ namespace PelreVel
                                 try
                                 {
                                     currentPulicKey = new PrimaryPublicKey(pubLine, searchKeys);
-                                    currentPrimaryKey = currentKey = currentPulicKey;
+                                    currentKey = currentPrimaryKey = currentPulicKey;
                                     currentSignable = currentKey as PrimaryPublicKey;
                                     pkList.Add(currentPulicKey as PrimaryKey);
                                 }
@@ -1054,6 +1054,7 @@ namespace PelreVel
                                 {
                                     currentPulicKey = null;
                                     currentKey = null;
+                                    currentSignable = null;
                                 }
                                 break;
 
@@ -1076,7 +1077,7 @@ namespace PelreVel
                                 try
                                 {
                                     currentSecretKey = new PrimarySecretKey(pubLine);
-                                    currentPrimaryKey = currentKey = currentSecretKey;
+                                    currentKey = currentPrimaryKey = currentSecretKey;
                                     pkList.Add(currentSecretKey as PrimaryKey);
                                 }
                                 catch
@@ -1116,9 +1117,9 @@ namespace PelreVel
                                     currentSignable = new UserID(pubLine[userIdIndex], keyTrustLevel);
                                     currentPrimaryKey.AddUserID(currentSignable as UserID);
                                 }
-                                catch (System.ArgumentOutOfRangeException)
+                                catch (Exception ex) when (ex is ArgumentOutOfRangeException || ex is FormatException)
                                 {
-                                    // A uid line with too few fields makes the whole current key
+                                    // A uid line with too few fields, or one without its key, makes the whole current key
                                     // unusable, so the key is taken out of the result again.
                                     pkList.Remove(currentKey as PrimaryKey);
                                     currentKey = null;
@@ -1542,7 +1543,7 @@ namespace PelreVel
                 GnuPGWrapperConfig gnuPGConf = new GnuPGWrapperConfig(EGetData.BaseData);
                 gpgw.LoggingMethod = new GnuPGWrapper.LoggingDelegate(FensatecLogger.LogString);
                 gpgw.ProcessTimeOutMilliseconds = gnuPGConf.GpgTimeout;
-                gpgw.Command = Commands.ListGroups;
+                gpgw.Command = Commands.ListConfig;
 
                 gpgw.BinDirectory = gnuPGConf.BinDirectory;
                 gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
@@ -1601,11 +1602,11 @@ namespace PelreVel
                 gpgw.ProcessTimeOutMilliseconds = gnuPGConf.GpgTimeout;
                 if (listOnly)
                 {
-                    gpgw.Command = Commands.ListPackets;
+                    gpgw.Command = Commands.ListPacketsOnly;
                 }
                 else
                 {
-                    gpgw.Command = Commands.ListPacketsWithPassphrase;
+                    gpgw.Command = Commands.ListPackets;
                     gpgw.Passphrase = gnuPGConf.Passphrase;
                 }
                 gpgw.BinDirectory = gnuPGConf.BinDirectory;
@@ -2389,7 +2390,7 @@ namespace PelreVel
 			        gpgw.StatusFile = FensatecFileDirectory.GetGpgp4oTempFilename();
 			        if (bSign)
 			        {
-			            gpgw.Command = Commands.EncryptAndSign;
+			            gpgw.Command = Commands.SignAndEncrypt;
 			            gpgw.Originator = sMe;
 			            sSignPwd = gnuPGConf.Passphrase;
 			            gpgw.Passphrase = sSignPwd;
@@ -2452,7 +2453,7 @@ namespace PelreVel
                 if (signFile)
                 {
                     string sSignPwd = gnuPGConf.Passphrase;
-                    gpgw.Command = Commands.EncryptAndSignFile;
+                    gpgw.Command = Commands.SignAndEncryptFile;
                     gpgw.Originator = sMe;
                     gpgw.Passphrase = sSignPwd;
                 }
@@ -2656,7 +2657,7 @@ namespace PelreVel
 					gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
 					gpgw.HomeDir = gnuPGConf.GpgHomeDir;
 					gpgw.Originator = gnuPGConf.DefaultKey;
-					gpgw.Command = Commands.Clear;
+					gpgw.Command = Commands.Sign;
 					gpgw.AsciiArmor = true;
 					gpgw.Comment = GetCommentCallBack();
 					gpgw.Passphrase = sSignPwd;
@@ -2895,7 +2896,7 @@ namespace PelreVel
                         {
                             gpgw.LoggingMethod = new GnuPGWrapper.LoggingDelegate(FensatecLogger.LogString);
                             gpgw.Batch = true;
-                            gpgw.Command = Commands.ImportKey;
+                            gpgw.Command = Commands.ImportKeyFile;
                             gpgw.BinDirectory = gnuPGConf.BinDirectory;
                             gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                             gpgw.HomeDir = gnuPGConf.GpgHomeDir;
@@ -3028,7 +3029,7 @@ namespace PelreVel
                     gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                     gpgw.HomeDir = gnuPGConf.GpgHomeDir;
                     gpgw.KeyServer = keyserver;
-                    gpgw.Command = Commands.ListServerPublicKeys;
+                    gpgw.Command = Commands.SearchKeys;
                     gpgw.ProcessTimeOutMilliseconds = gnuPGConf.GpgTimeout;
                     gpgw.StatusFile = FensatecFileDirectory.GetGpgp4oTempFilename();
                     gpgw.KeyFilter = filter;
@@ -3101,7 +3102,7 @@ namespace PelreVel
                 try
                 {
                     gpgw.LoggingMethod = new GnuPGWrapper.LoggingDelegate(FensatecLogger.LogString);
-                    gpgw.Command = Commands.ImportKey;
+                    gpgw.Command = Commands.ImportKeyFile;
                     gpgw.BinDirectory = gnuPGConf.BinDirectory;
                     gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                     gpgw.HomeDir = gnuPGConf.GpgHomeDir;
@@ -3139,7 +3140,7 @@ namespace PelreVel
                 try
                 {
                     gpgw.LoggingMethod = new GnuPGWrapper.LoggingDelegate(FensatecLogger.LogString);
-                    gpgw.Command = Commands.ImportCompleteRevocationCertStandardKeyServers;
+                    gpgw.Command = Commands.ImportRevocationCertificate;
                     gpgw.BinDirectory = gnuPGConf.BinDirectory;
                     gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                     gpgw.HomeDir = gnuPGConf.GpgHomeDir;
@@ -3186,7 +3187,7 @@ namespace PelreVel
                 gpgw.BinDirectory = gnuPGConf.BinDirectory;
                 gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                 gpgw.HomeDir = gnuPGConf.GpgHomeDir;
-                gpgw.Command = Commands.Export;
+                gpgw.Command = Commands.ExportPublicKey;
                 gpgw.AsciiArmor = true;
                 gpgw.Comment = GetCommentCallBack();
                 gpgw.ProcessTimeOutMilliseconds = gnuPGConf.GpgTimeout;
@@ -3230,7 +3231,7 @@ namespace PelreVel
                 gpgw.BinDirectory = gnuPGConf.BinDirectory;
                 gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                 gpgw.HomeDir = gnuPGConf.GpgHomeDir;
-                gpgw.Command = Commands.ExportSecret;
+                gpgw.Command = Commands.ExportSecretKey;
                 gpgw.AsciiArmor = true;
                 gpgw.Comment = GetCommentCallBack();
                 gpgw.ProcessTimeOutMilliseconds = gnuPGConf.GpgTimeout;
@@ -3258,7 +3259,7 @@ namespace PelreVel
                     gpgw.BinDirectory = gnuPGConf.BinDirectory;
                     gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                     gpgw.HomeDir = gnuPGConf.GpgHomeDir;
-                    gpgw.Command = Commands.Delete;
+                    gpgw.Command = Commands.DeleteKey;
                     gpgw.ProcessTimeOutMilliseconds = gnuPGConf.GpgTimeout;
                     gpgw.StatusFile = FensatecFileDirectory.GetGpgp4oTempFilename();
                     gpgw.KeyFilter = key;
@@ -3286,7 +3287,7 @@ namespace PelreVel
                 gpgw.BinDirectory = gnuPGConf.BinDirectory;
                 gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                 gpgw.HomeDir = gnuPGConf.GpgHomeDir;
-                gpgw.Command = Commands.EditKeyWithCommandFile;
+                gpgw.Command = Commands.TrustKey;
                 gpgw.Batch = false;
                 gpgw.ProcessTimeOutMilliseconds = gnuPGConf.GpgTimeout;
                 gpgw.StatusFile = FensatecFileDirectory.GetGpgp4oTempFilename();
@@ -3325,7 +3326,7 @@ namespace PelreVel
                 gpgw.Passphrase = gnuPGConf.Passphrase;
                 gpgw.Originator = keyToSighWith;
                 gpgw.ProcessTimeOutMilliseconds = gnuPGConf.GpgTimeout;
-                gpgw.Command = local ? Commands.SignPublicKeyLocal : Commands.SignPublicKey;
+                gpgw.Command = local ? Commands.LocalSignKey : Commands.SignKey;
                 gpgw.Batch = false;
                 gpgw.StatusFile = FensatecFileDirectory.GetGpgp4oTempFilename();
                 gpgw.KeyFilter = keyId;
@@ -3379,7 +3380,7 @@ namespace PelreVel
                 gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                 gpgw.HomeDir = gnuPGConf.GpgHomeDir;
                 gpgw.Passphrase = oldPassphrase;
-                gpgw.Command = Commands.EditKeyWithCommandFileAndPassphrase;
+                gpgw.Command = Commands.ChangePassphrase;
                 gpgw.PassphraseFileDescriptor = null;
                 gpgw.Batch = false;
                 gpgw.ProcessTimeOutMilliseconds = gnuPGConf.GpgTimeout;
@@ -3491,7 +3492,7 @@ namespace PelreVel
                     gpgw.BinDirectory = gnuPGConf.BinDirectory;
                     gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                     gpgw.HomeDir = gnuPGConf.GpgHomeDir;
-                    gpgw.Command = Commands.Enablekey;
+                    gpgw.Command = Commands.EnableKey;
                     gpgw.ProcessTimeOutMilliseconds = gnuPGConf.GpgTimeout;
                     gpgw.StatusFile = FensatecFileDirectory.GetGpgp4oTempFilename();
                     gpgw.KeyFilter = selectedKey;
@@ -3548,7 +3549,7 @@ namespace PelreVel
                     gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                     gpgw.HomeDir = homedir;
                     gpgw.KeyServer = keyserver;
-                    gpgw.Command = Commands.ImportFromServer;
+                    gpgw.Command = Commands.ReceiveKeys;
                     gpgw.ProcessTimeOutMilliseconds = gnuPGConf.GpgTimeout;
                     gpgw.StatusFile = FensatecFileDirectory.GetGpgp4oTempFilename();
                     gpgw.KeyFilter = publicKeys;
@@ -3581,7 +3582,7 @@ namespace PelreVel
                     gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                     gpgw.HomeDir = gnuPGConf.GpgHomeDir;
                     gpgw.KeyServer = keyserver;
-                    gpgw.Command = Commands.ImportFromServer;
+                    gpgw.Command = Commands.ReceiveKeys;
                     gpgw.ProcessTimeOutMilliseconds = gnuPGConf.GpgTimeout;
                     gpgw.StatusFile = FensatecFileDirectory.GetGpgp4oTempFilename();
                     gpgw.KeyFilter = publicKeys;
@@ -3617,7 +3618,7 @@ namespace PelreVel
                     gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                     gpgw.HomeDir = gnuPGConf.GpgHomeDir;
                     gpgw.KeyServer = keyserver;
-                    gpgw.Command = Commands.ExportToServer;
+                    gpgw.Command = Commands.SendKeys;
                     gpgw.ProcessTimeOutMilliseconds = gnuPGConf.GpgTimeout;
                     gpgw.StatusFile = FensatecFileDirectory.GetGpgp4oTempFilename();
                     gpgw.KeyFilter = publicKeys;
@@ -3702,7 +3703,7 @@ namespace PelreVel
                 gpgw.BinDirectory = gnuPGConf.BinDirectory;
                 gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                 gpgw.HomeDir = gnuPGConf.GpgHomeDir;
-                gpgw.Command = Commands.ExportTrust;
+                gpgw.Command = Commands.ExportOwnertrust;
                 gpgw.Batch = false;
                 gpgw.ProcessTimeOutMilliseconds = gnuPGConf.GpgTimeout;
                 gpgw.StatusFile = FensatecFileDirectory.GetGpgp4oTempFilename();
@@ -3710,11 +3711,11 @@ namespace PelreVel
                 gpgw.Execute(out result, 0, new string[] {});
                 File.WriteAllText(Path.Combine(gpgKeyringTempPath, "otrust.txt"), gpgw.Output);
 
-                gpgw.Command = Commands.Export;
+                gpgw.Command = Commands.ExportPublicKey;
                 gpgw.OutputFile = Path.Combine(gpgKeyringTempPath, "public.key");
                 gpgw.Execute(out result, 0, new string[] {});
 
-                gpgw.Command = Commands.ExportSecret;
+                gpgw.Command = Commands.ExportSecretKey;
                 gpgw.OutputFile = Path.Combine(gpgKeyringTempPath, "secret.key");
                 gpgw.Execute(out result, 0, new string[] {});
             }
@@ -3733,7 +3734,7 @@ namespace PelreVel
                 gpgw.BinDirectory = gnuPGConf.BinDirectory;
                 gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                 gpgw.HomeDir = gnuPGConf.GpgHomeDir;
-                gpgw.Command = Commands.ImportKey;
+                gpgw.Command = Commands.ImportKeyFile;
                 gpgw.Batch = false;
                 gpgw.StatusFile = FensatecFileDirectory.GetGpgp4oTempFilename();
                 string result;
@@ -3755,7 +3756,7 @@ namespace PelreVel
                 }
                 try
                 {
-                    gpgw.Command = Commands.ImportTrust;
+                    gpgw.Command = Commands.ImportOwnertrust;
                     gpgw.Execute(out result, 0, new[] {Path.Combine(gpgKeyringTempPath, "otrust.txt")});
                     GnuPGKeyList.SetKeyListsAsDirty();
                 }

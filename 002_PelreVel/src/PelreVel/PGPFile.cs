@@ -141,11 +141,11 @@ namespace PelreVel
                     if (_packetInfo.Contains(cCompressedPacket) || _packetInfo.Contains("Unknown Packet Type 0x") || !UseInternalPacketParser)
                     {
                         _packetInfo = GnuPG.ListPackets(content, true);
-                        GupTools.GupLogger.LogString("External PacketParser used: " + FormatPacketInfoForLog(_packetInfo), GupTools.GupLogger.EGupLogType.Debug, false, false);
+                        FensatecTools.FensatecLogger.LogString("External PacketParser used: " + FormatPacketInfoForLog(_packetInfo), FensatecTools.FensatecLogger.EFensatecLogType.Debug, false, false);
                     }
                     else
                     {
-                        GupTools.GupLogger.LogString("Internal PacketParser used: " + FormatPacketInfoForLog(_packetInfo), GupTools.GupLogger.EGupLogType.Debug, false, false);
+                        FensatecTools.FensatecLogger.LogString("Internal PacketParser used: " + FormatPacketInfoForLog(_packetInfo), FensatecTools.FensatecLogger.EFensatecLogType.Debug, false, false);
                     }
                 }
                 else
@@ -216,11 +216,11 @@ namespace PelreVel
                     if (_packetInfo.Contains(cCompressedPacket) || !UseInternalPacketParser)
                     {
                         _packetInfo = GnuPG.ListPackets(content, true);
-                        GupTools.GupLogger.LogString("External PacketParser used: " + FormatPacketInfoForLog(_packetInfo), GupTools.GupLogger.EGupLogType.Debug, false, false);
+                        FensatecTools.FensatecLogger.LogString("External PacketParser used: " + FormatPacketInfoForLog(_packetInfo), FensatecTools.FensatecLogger.EFensatecLogType.Debug, false, false);
                     }
                     else
                     {
-                        GupTools.GupLogger.LogString("Internal PacketParser used: " + FormatPacketInfoForLog(_packetInfo), GupTools.GupLogger.EGupLogType.Debug, false, false);
+                        FensatecTools.FensatecLogger.LogString("Internal PacketParser used: " + FormatPacketInfoForLog(_packetInfo), FensatecTools.FensatecLogger.EFensatecLogType.Debug, false, false);
                     }
                 }
             }

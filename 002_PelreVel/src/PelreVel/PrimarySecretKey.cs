@@ -1,4 +1,4 @@
-using GupTools;
+using FensatecTools;
 using System;
 using System.Collections.Generic;
 

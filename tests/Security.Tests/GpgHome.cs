@@ -1,0 +1,79 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using PelreVel;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// A throwaway gpg home directory that GnuPG.ConfigDataCallBack points at, with Debian's gpg.
+    /// </summary>
+    public sealed class GpgHome : IDisposable
+    {
+        public string Dir { get; }
+        public string Passphrase { get; set; }
+
+        public GpgHome()
+        {
+            Dir = Path.Combine(Path.GetTempPath(), "gh" + Guid.NewGuid().ToString("N").Substring(0, 10));
+            Directory.CreateDirectory(Dir);
+            Process.Start("chmod", "700 " + Dir).WaitForExit();
+            // gpg 2.2 takes passphrases from --passphrase-fd only with loopback pinentry.
+            File.WriteAllText(Path.Combine(Dir, "gpg.conf"), "pinentry-mode loopback\n");
+            File.WriteAllText(Path.Combine(Dir, "gpg-agent.conf"), "allow-loopback-pinentry\n");
+            GnuPG.ConfigDataCallBack = (ref GnuPG.GnuPGWrapperConfig c) =>
+            {
+                c.BinDirectory = "/usr/bin";
+                c.GpgExecutable = "gpg";
+                c.GpgHomeDir = Dir;
+                c.GpgTimeout = 60000;
+                c.Passphrase = Passphrase;
+                return true;
+            };
+            GnuPGKeyList.SetKeyListsAsDirty();
+        }
+
+        /// <summary>
+        /// Runs gpg itself on this home, for setting up and checking what the library did.
+        /// </summary>
+        public string Gpg(string args, string stdin = null)
+        {
+            var psi = new ProcessStartInfo("gpg", "--homedir " + Dir + " --batch --yes " + args)
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true
+            };
+            using (var p = Process.Start(psi))
+            {
+                if (stdin != null) p.StandardInput.Write(stdin);
+                p.StandardInput.Close();
+                var err = p.StandardError.ReadToEndAsync();
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                if (p.ExitCode != 0) throw new Exception("gpg " + args + ": " + err.Result);
+                return output;
+            }
+        }
+
+        /// <summary>
+        /// Makes a key pair without passphrase; returns its fingerprint.
+        /// </summary>
+        public string MakeKey(string uid, string algo = "rsa2048")
+        {
+            Gpg("--passphrase \"\" --quick-gen-key \"" + uid + "\" " + algo + " sign,encr 0");
+            return Fingerprint(uid);
+        }
+
+        public string Fingerprint(string uid)
+        {
+            foreach (string line in Gpg("--with-colons --list-keys \"" + uid + "\"").Split('\n'))
+                if (line.StartsWith("fpr:")) return line.Split(':')[9];
+            return null;
+        }
+
+        public void Dispose()
+        {
+            try { Process.Start("gpgconf", "--homedir " + Dir + " --kill all")?.WaitForExit(); } catch { }
+            try { Directory.Delete(Dir, true); } catch { }
+        }
+    }
+}
