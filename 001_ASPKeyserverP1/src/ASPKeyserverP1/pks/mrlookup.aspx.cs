@@ -18,7 +18,7 @@ namespace ASPKeyserverP1.pks
             base.ProcessRequest(context);
             keyManager = new GPGKeyManager(new ADAuthorisationInfo(User));
 
-            if (context.Request.Url.AbsolutePath == "/pks/mrlookup.aspx")
+            if (context.Request.RawUrl.Split('?')[0] == "/pks/mrlookup.aspx")
             {
                 throw new HttpException(404, "Not found");
             }
@@ -45,7 +45,7 @@ namespace ASPKeyserverP1.pks
 
             if (request.Op == "get")
             {
-                HkpRequestGet getRequest = new HkpRequestGet(request, keyManager.Get(request).Item1);
+                HkpRequestGet getRequest = new HkpRequestGet(request, keyManager.Get(request)?.Item1);
                 if (getRequest.KeyBlock != null)
                 {
                     context.Response.ContentType = "application/pgp-keys";

@@ -42,10 +42,10 @@ namespace KeyServer.Formatting
                 case Algorithm.DSA:
                     str = "DSA";
                     break;
-                case Algorithm.ElGamalEncryptOnly:
+                case Algorithm.ELGE:
                     str = "ElGamal";
                     break;
-                case Algorithm.RSAEncryptOrSign:
+                case Algorithm.RSA:
                     str = "RSA";
                     break;
                 default:
@@ -67,24 +67,24 @@ namespace KeyServer.Formatting
             string sig;
             switch (type)
             {
-                case SigType.Binary:
+                case SigType.BinaryDocument:
                     sig = "sig";
                     break;
-                case SigType.Personal1:
+                case SigType.CertUnverified:
                     sig = "sig1";
                     break;
-                case SigType.Personal2:
+                case SigType.CertCasual:
                     sig = "sig2";
                     break;
-                case SigType.Personal3:
+                case SigType.CertSubstantial:
                     sig = "sig3";
                     break;
-                case SigType.KeyRevocation:
-                case SigType.SubKeyRevoc:
-                case SigType.CertRevoc:
+                case SigType.Revocation:
+                case SigType.RevoSub:
+                case SigType.RevoCert:
                     sig = "<font color=\"red\">revok</font>";
                     break;
-                case SigType.SubKeyBinding:
+                case SigType.SubkeyBinding:
                     sig = "sbind";
                     break;
                 default:

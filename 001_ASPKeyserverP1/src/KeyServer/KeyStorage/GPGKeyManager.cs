@@ -36,7 +36,7 @@ namespace KeyServer.KeyStorage
             GnuPG.ConfigDataCallBack = new GnuPG.ConfigDelegate(PelreVel_ConfigDataCallback);
             GnuPG.GetCommentCallBack = GetComment;
 
-            TempHomeDir = Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "GupEKeyserver\\gpgHomeTemp");
+            TempHomeDir = Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "GupEKeyserver", "gpgHomeTemp");
             if(!Directory.Exists(TempHomeDir))
                 Directory.CreateDirectory(TempHomeDir);
         }

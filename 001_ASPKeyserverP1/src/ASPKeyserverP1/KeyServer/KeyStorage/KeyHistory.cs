@@ -2,7 +2,7 @@ using System;
 using System.Web;
 using PelreVel;
 
-namespace ASPKeyserverP1.KeyServer.KeyStorage
+namespace KeyServer.KeyStorage
 {
     /// <summary>
     /// Holds the types for a record of key changes, with the armored key text from before and after

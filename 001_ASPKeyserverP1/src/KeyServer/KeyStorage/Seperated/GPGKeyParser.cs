@@ -52,8 +52,8 @@ namespace KeyServer.KeyStorage.Seperated
             lock (_gpgLock)
             {
                 List<PrimaryKey> resulting = new List<PrimaryKey>();
-                resulting.AddRange(GnuPG.ImportPublicKey(Encoding.Default.GetBytes(key1), out _));
-                resulting.AddRange(GnuPG.ImportPublicKey(Encoding.Default.GetBytes(key2), out _));
+                resulting.AddRange(GnuPG.ImportPublicKey(Encoding.Default.GetBytes(key1), out bool _));
+                resulting.AddRange(GnuPG.ImportPublicKey(Encoding.Default.GetBytes(key2), out bool _));
 
                 List<PrimaryKey> unique = new List<PrimaryKey>();
                 foreach (PrimaryKey key in resulting)

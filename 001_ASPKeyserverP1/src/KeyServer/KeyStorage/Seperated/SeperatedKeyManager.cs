@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using PelreVel;
+
 namespace KeyServer.KeyStorage.Seperated
 {
     public partial class SeperatedKeyManager : IKeyManager
@@ -10,6 +15,50 @@ namespace KeyServer.KeyStorage.Seperated
         {
             Parser = parser;
             Storage = storage;
+        }
+
+        public List<Tuple<PrimaryKey, OpResult>> Index(HkpRequest request)
+        {
+            List<Tuple<PrimaryKey, OpResult>> keys = new List<Tuple<PrimaryKey, OpResult>>();
+            foreach (PrimaryKey key in FindKeys(request.Search))
+            {
+                if (!request.Exact || key.UserID.Value == request.Search || key.UserID.MailAddress == request.Search ||
+                    key.ShortKeyID == request.Search || key.LongKeyID == request.Search || key.Fingerprint == request.Search)
+                    keys.Add(new Tuple<PrimaryKey, OpResult>(key, OpResult.Success));
+            }
+            return keys;
+        }
+
+        public Tuple<string, List<Tuple<PrimaryKey, OpResult>>> Get(HkpRequest request)
+        {
+            string search = request.Search.StartsWith("0x") ? request.Search.Substring(2) : request.Search;
+            List<string> armors = Storage.Find(search);
+            if (armors.Count == 0)
+                return null;
+            List<Tuple<PrimaryKey, OpResult>> keys = new List<Tuple<PrimaryKey, OpResult>>();
+            foreach (string armor in armors)
+                foreach (PrimaryKey key in Parser.ParseKeyBlock(armor))
+                    keys.Add(new Tuple<PrimaryKey, OpResult>(key, OpResult.Success));
+            return new Tuple<string, List<Tuple<PrimaryKey, OpResult>>>(Radix64.PublicKeyArmor(Radix64.CombineArmor(armors)), keys);
+        }
+
+        public List<Tuple<PrimaryKey, OpResult>> Add(HkpAdd addrq)
+        {
+            List<Tuple<PrimaryKey, OpResult>> result = new List<Tuple<PrimaryKey, OpResult>>();
+            foreach (string file in Parser.SeperateArmor(addrq.Keytext))
+            {
+                foreach (PrimaryKey key in Storage.Add(File.ReadAllText(file)))
+                    result.Add(new Tuple<PrimaryKey, OpResult>(key, OpResult.Success));
+            }
+            return result.Count > 0 ? result : null;
+        }
+
+        private List<PrimaryKey> FindKeys(string search)
+        {
+            List<PrimaryKey> keys = new List<PrimaryKey>();
+            foreach (string armor in Storage.Find(search))
+                keys.AddRange(Parser.ParseKeyBlock(armor));
+            return keys;
         }
 
         public OpResult Remove(string search)

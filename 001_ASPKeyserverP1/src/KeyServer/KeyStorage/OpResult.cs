@@ -1,0 +1,15 @@
+namespace KeyServer.KeyStorage
+{
+    public enum OpResult
+    {
+        Success,
+        /// <summary>
+        /// The same result as Success.
+        /// </summary>
+        OK = Success,
+        Forbidden,
+        Error,
+        TooMany,
+        UnknownError
+    }
+}
