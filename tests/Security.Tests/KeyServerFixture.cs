@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -58,9 +62,42 @@ namespace Security.Tests
             }
         }
 
-        public HttpResponseMessage Get(string pathAndQuery)
+        public HttpResponseMessage Get(string pathAndQuery, string credentials = null, string referer = null)
         {
-            return Http.GetAsync(BaseUrl + pathAndQuery).Result;
+            var request = new HttpRequestMessage(HttpMethod.Get, BaseUrl + pathAndQuery);
+            if (referer != null) request.Headers.Referrer = new Uri(referer);
+            return Send(request, credentials);
+        }
+
+        /// <summary>
+        /// Sends with HTTP Basic credentials ("user:password") for the sign-in stand-in.
+        /// </summary>
+        public HttpResponseMessage Send(HttpRequestMessage request, string credentials)
+        {
+            if (credentials != null)
+                request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials)));
+            return Http.SendAsync(request).Result;
+        }
+
+        /// <summary>
+        /// Posts a page's form back as a browser does: its hidden fields (view state included),
+        /// the given fields, and the event target of a link button.
+        /// </summary>
+        public HttpResponseMessage PostBack(string pathAndQuery, string html, IDictionary<string, string> fields, string eventTarget = "", string credentials = null)
+        {
+            var form = new Dictionary<string, string>();
+            foreach (Match m in Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]+\" value=\"([^\"]*)\""))
+                form[m.Groups[1].Value] = WebUtility.HtmlDecode(m.Groups[2].Value);
+            foreach (var field in fields)
+                form[field.Key] = field.Value;
+            form["__EVENTTARGET"] = eventTarget;
+            form["__EVENTARGUMENT"] = "";
+            string action = WebUtility.HtmlDecode(Regex.Match(html, "<form method=\"post\" action=\"([^\"]*)\"").Groups[1].Value);
+            var request = new HttpRequestMessage(HttpMethod.Post, new Uri(new Uri(BaseUrl + pathAndQuery), action))
+            {
+                Content = new FormUrlEncodedContent(form)
+            };
+            return Send(request, credentials);
         }
 
         public string Text(HttpResponseMessage response)

@@ -1,6 +1,8 @@
 using System;
+using System.Linq;
 using System.Web;
 using System.Configuration;
+using System.Xml.Linq;
 
 namespace ASPKeyserverP1.Helpers
 {
@@ -122,7 +124,7 @@ namespace ASPKeyserverP1.Helpers
         }
 
         /// <summary>
-        /// Adds the key when absent and saves the whole file on every call; the lock keeps two
+        /// Adds the key when absent and saves it to the file on every call; the lock keeps two
         /// saves from overlapping.
         /// </summary>
         private void SetSetting(string key, string value)
@@ -137,7 +139,25 @@ namespace ASPKeyserverP1.Helpers
                 {
                     setting.Value = value;
                 }
-                rootWebConfig.Save();
+                // Only the appSettings entry is written: Mono's Configuration.Save drops sections
+                // such as httpHandlers and httpModules from the file.
+                XDocument file = XDocument.Load(rootWebConfig.FilePath);
+                XElement appSettings = file.Root.Element("appSettings");
+                if (appSettings == null)
+                    file.Root.AddFirst(appSettings = new XElement("appSettings"));
+                XElement entry = appSettings.Elements("add").FirstOrDefault(e => (string)e.Attribute("key") == key);
+                if (entry == null)
+                    appSettings.Add(new XElement("add", new XAttribute("key", key), new XAttribute("value", value)));
+                else
+                    entry.SetAttributeValue("value", value);
+                // Mono restarts the application when web.config changes, cutting off the requests
+                // in flight; it holds that back for its own saves and is asked to do so here. The
+                // values are in force at once all the same: this instance already holds them.
+                typeof(System.Web.Configuration.WebConfigurationManager).GetMethod("SuppressAppReload",
+                    System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)?.Invoke(null, new object[] { true });
+                // Saved beside it and then moved over it, so that no reader meets a half written file.
+                file.Save(rootWebConfig.FilePath + ".new");
+                System.IO.File.Replace(rootWebConfig.FilePath + ".new", rootWebConfig.FilePath, null);
             }
         }
     }

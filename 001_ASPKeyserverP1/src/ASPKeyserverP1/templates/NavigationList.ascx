@@ -1,0 +1,1 @@
+<%@ Control Language="C#" Inherits="ASPKeyserverP1.templates.NavigationList" %>
