@@ -12,6 +12,7 @@ namespace Security.Tests
     {
         public string Dir { get; }
         public string Passphrase { get; set; }
+        public string DefaultKey { get; set; }
 
         public GpgHome()
         {
@@ -20,7 +21,7 @@ namespace Security.Tests
             Process.Start("chmod", "700 " + Dir).WaitForExit();
             // gpg 2.2 takes passphrases from --passphrase-fd only with loopback pinentry.
             File.WriteAllText(Path.Combine(Dir, "gpg.conf"), "pinentry-mode loopback\n");
-            File.WriteAllText(Path.Combine(Dir, "gpg-agent.conf"), "allow-loopback-pinentry\n");
+            File.WriteAllText(Path.Combine(Dir, "gpg-agent.conf"), "allow-loopback-pinentry\ndefault-cache-ttl 0\nmax-cache-ttl 0\n");
             GnuPG.ConfigDataCallBack = (ref GnuPG.GnuPGWrapperConfig c) =>
             {
                 c.BinDirectory = "/usr/bin";
@@ -28,6 +29,9 @@ namespace Security.Tests
                 c.GpgHomeDir = Dir;
                 c.GpgTimeout = 60000;
                 c.Passphrase = Passphrase;
+                c.DefaultKey = DefaultKey;
+                c.EncryptToMyself = true;
+                c.AlwaysTrustKeys = true;
                 return true;
             };
             GnuPGKeyList.SetKeyListsAsDirty();
@@ -37,6 +41,19 @@ namespace Security.Tests
         /// Runs gpg itself on this home, for setting up and checking what the library did.
         /// </summary>
         public string Gpg(string args, string stdin = null)
+        {
+            return Run(args, stdin, false);
+        }
+
+        /// <summary>
+        /// Runs gpg and returns what it writes to stderr.
+        /// </summary>
+        public string GpgStatus(string args, string stdin = null)
+        {
+            return Run(args, stdin, true);
+        }
+
+        private string Run(string args, string stdin, bool stderr)
         {
             var psi = new ProcessStartInfo("gpg", "--homedir " + Dir + " --batch --yes " + args)
             {
@@ -50,16 +67,16 @@ namespace Security.Tests
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
                 if (p.ExitCode != 0) throw new Exception("gpg " + args + ": " + err.Result);
-                return output;
+                return stderr ? err.Result : output;
             }
         }
 
         /// <summary>
         /// Makes a key pair without passphrase; returns its fingerprint.
         /// </summary>
-        public string MakeKey(string uid, string algo = "rsa2048")
+        public string MakeKey(string uid, string algo = "rsa2048", string passphrase = "")
         {
-            Gpg("--passphrase \"\" --quick-gen-key \"" + uid + "\" " + algo + " sign,encr 0");
+            Gpg("--passphrase \"" + passphrase + "\" --quick-gen-key \"" + uid + "\" " + algo + " sign,encr 0");
             return Fingerprint(uid);
         }
 

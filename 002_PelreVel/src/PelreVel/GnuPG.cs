@@ -2307,6 +2307,14 @@ namespace PelreVel
             
             Process procDecrypted = new Process();
             procDecrypted.StartInfo.FileName = fi.FullName;
+            // Mono cannot shell-execute a document (it answers "Access denied"): the desktop's
+            // opener is called with the file instead.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                procDecrypted.StartInfo.FileName = "xdg-open";
+                procDecrypted.StartInfo.Arguments = "\"" + fi.FullName + "\"";
+                procDecrypted.StartInfo.UseShellExecute = false;
+            }
             procDecrypted.EnableRaisingEvents = true;
             procDecrypted.Start();
         }
