@@ -619,7 +619,9 @@ namespace BrideBex
             if (codepage == 0)
             {
                 Charset = string.Empty;
-                return usedEnc;
+                // Mono's default encoding is UTF-8 with a byte order mark, which the answer lines
+                // would carry into gpg's stdin.
+                return usedEnc.CodePage == Encoding.UTF8.CodePage ? new UTF8Encoding(false, false) : usedEnc;
             }
             if (codepage == Encoding.UTF8.CodePage) // UTF-8
 			{

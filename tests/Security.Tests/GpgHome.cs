@@ -13,18 +13,21 @@ namespace Security.Tests
         public string Dir { get; }
         public string Passphrase { get; set; }
         public string DefaultKey { get; set; }
+        public string BinDirectory { get; set; } = "/usr/bin";
 
-        public GpgHome()
+        /// <param name="cachePassphrases">false makes the agent ask for every passphrase, so a wrong one is seen.</param>
+        public GpgHome(bool cachePassphrases = false)
         {
             Dir = Path.Combine(Path.GetTempPath(), "gh" + Guid.NewGuid().ToString("N").Substring(0, 10));
             Directory.CreateDirectory(Dir);
             Process.Start("chmod", "700 " + Dir).WaitForExit();
-            // gpg 2.2 takes passphrases from --passphrase-fd only with loopback pinentry.
-            File.WriteAllText(Path.Combine(Dir, "gpg.conf"), "pinentry-mode loopback\n");
-            File.WriteAllText(Path.Combine(Dir, "gpg-agent.conf"), "allow-loopback-pinentry\ndefault-cache-ttl 0\nmax-cache-ttl 0\n");
+            // gpg 2.2 takes passphrases from --passphrase-fd only with loopback pinentry, and
+            // answers from --command-fd without a terminal only with no-tty.
+            File.WriteAllText(Path.Combine(Dir, "gpg.conf"), "pinentry-mode loopback\nno-tty\n");
+            File.WriteAllText(Path.Combine(Dir, "gpg-agent.conf"), "allow-loopback-pinentry\n" + (cachePassphrases ? "" : "default-cache-ttl 0\nmax-cache-ttl 0\n"));
             GnuPG.ConfigDataCallBack = (ref GnuPG.GnuPGWrapperConfig c) =>
             {
-                c.BinDirectory = "/usr/bin";
+                c.BinDirectory = BinDirectory;
                 c.GpgExecutable = "gpg";
                 c.GpgHomeDir = Dir;
                 c.GpgTimeout = 60000;

@@ -1547,6 +1547,7 @@ namespace PelreVel
 
                 gpgw.BinDirectory = gnuPGConf.BinDirectory;
                 gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
+                gpgw.HomeDir = gnuPGConf.GpgHomeDir;
 
                 gpgw.StatusFile = FensatecFileDirectory.GetGpgp4oTempFilename();
                 try
@@ -2880,6 +2881,7 @@ namespace PelreVel
                         gpgw.Command = Commands.GenerateKey;
                         gpgw.BinDirectory = gnuPGConf.BinDirectory;
                         gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
+                        gpgw.HomeDir = gnuPGConf.GpgHomeDir;
 
                         // wait unlimited time for generating key, because of option "instant save key"
                         gpgw.ProcessTimeOutMilliseconds = Int32.MaxValue;
@@ -2909,7 +2911,8 @@ namespace PelreVel
                             gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                             gpgw.HomeDir = gnuPGConf.GpgHomeDir;
                             gpgw.StatusFile = FensatecFileDirectory.GetGpgp4oTempFilename();
-                            gpgw.FileName = tmpSecring;
+                            // gpg 2 ignores %secring and keeps the secret key in the home's agent.
+                            gpgw.FileName = File.Exists(tmpSecring) ? tmpSecring : null;
                             gpgw.SecondFileName = tmpPubring;
                             gpgw.Execute(out localOutput, 0, new string[] { });
                         }
@@ -3234,11 +3237,13 @@ namespace PelreVel
 
             using (GnuPGWrapper gpgw = new GnuPGWrapper())
             {
-                GnuPGWrapperConfig gnuPGConf = new GnuPGWrapperConfig(EGetData.BaseData);
+                GnuPGWrapperConfig gnuPGConf = new GnuPGWrapperConfig(EGetData.BaseWithPassphrase);
                 gpgw.LoggingMethod = new GnuPGWrapper.LoggingDelegate(FensatecLogger.LogString);
                 gpgw.BinDirectory = gnuPGConf.BinDirectory;
                 gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                 gpgw.HomeDir = gnuPGConf.GpgHomeDir;
+                // GnuPG 2 asks for the passphrase to export a protected secret key.
+                gpgw.Passphrase = gnuPGConf.Passphrase;
                 gpgw.Command = Commands.ExportSecretKey;
                 gpgw.AsciiArmor = true;
                 gpgw.Comment = GetCommentCallBack();
@@ -3365,10 +3370,10 @@ namespace PelreVel
                 }
                 string stLoggity = gpgw.LastStatusString;
                 EvalPassphraseInfo(stLoggity, true);
-                // Success is judged by GOOD_PASSPHRASE alone. Its absence throws with the raw
-                // status log as the message.
+                // Success is judged by GOOD_PASSPHRASE, or by gpg's exit code where gpg 2 does not
+                // report it. Failure throws with the raw status log as the message.
                 string sOutput = EvalStatusInfoStr(stLoggity, "GOOD_PASSPHRASE");
-                if (string.IsNullOrEmpty(sOutput))
+                if (string.IsNullOrEmpty(sOutput) && gpgw.Exitcode != 0)
                     throw new GnuPGException(stLoggity);
                 GnuPGKeyList.SetPublicKeyListAsDirty();
             }
@@ -3376,7 +3381,7 @@ namespace PelreVel
 
         /// <summary>
         /// Answers the passwd dialog with the old passphrase. GnuPG 1 then needs a second run to
-        /// enter the new one, while with GnuPG 2 the agent asks for the new passphrase itself.
+        /// enter the new one, while GnuPG 2 asks for the new passphrase in the same run.
         /// </summary>
         public static void ChangePassphrase(string key, string oldPassphrase, string newPassphrase)
         {
@@ -3395,9 +3400,10 @@ namespace PelreVel
                 gpgw.StatusFile = FensatecFileDirectory.GetGpgp4oTempFilename();
                 gpgw.KeyFilter = key;
                 string output;
-                gpgw.Execute(out output, 0, new[] { "", oldPassphrase, "save" });
-                Version version = GetVersion();
                 // GetVersion returns null when the version cannot be read, which throws here.
+                Version version = GetVersion();
+                // GnuPG 2 (with loopback pinentry) reads the new passphrase right after the old one.
+                gpgw.Execute(out output, 0, new[] { "", version.Major == 1 ? oldPassphrase : newPassphrase, "save" });
                 if (version.Major == 1)
                 {
                     EvalPassphraseInfo(gpgw.LastStatusString, true);
@@ -3421,7 +3427,6 @@ namespace PelreVel
                 gpgw.BinDirectory = gnuPGConf.BinDirectory;
                 gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                 gpgw.HomeDir = gnuPGConf.GpgHomeDir;
-                gpgw.Passphrase = gnuPGConf.Passphrase;
                 gpgw.Command = Commands.SetExpireDate;
                 gpgw.PassphraseFileDescriptor = null;
                 gpgw.Batch = false;
@@ -3437,7 +3442,8 @@ namespace PelreVel
                     // 13:05:00 becomes "yyyy0302T130500" with the year in front.
                     expireString = d.ToString("yyyyMMdd'T'HHmmss");
                 }
-                gpgw.Execute(out output, 0, new[] {"", expireString, "save" });
+                // gpg asks for the passphrase after the new date, to sign the changed key.
+                gpgw.Execute(out output, 0, new[] {"", expireString, gnuPGConf.Passphrase, "save" });
             }
         }
 
@@ -3689,10 +3695,10 @@ namespace PelreVel
                     gpgw.Execute(out result, 0, new[] { "", @"y", reasonCategory.ToString(), reason, "\ny" });
                     string sLoggity = gpgw.LastStatusString;
                     EvalPassphraseInfo(sLoggity, true);
-                    // As in SignPublicKey, a missing GOOD_PASSPHRASE is treated as failure and
+                    // As in SignPublicKey, failure (no GOOD_PASSPHRASE and a failing exit code)
                     // throws with the raw log.
                     string sOutput = EvalStatusInfoStr(sLoggity, "GOOD_PASSPHRASE");
-                    if (string.IsNullOrEmpty(sOutput))
+                    if (string.IsNullOrEmpty(sOutput) && gpgw.Exitcode != 0)
                         throw new GnuPGException(sLoggity);
                 }
             }

@@ -79,8 +79,9 @@ namespace PelreVel
             try
             {
                 // The trust field's first character is cast straight to the enum. An empty field
-                // throws, and that is reported as FormatException.
-                Trust = (KeyTrustLevel)data[offsetA][0];
+                // throws, and that is reported as FormatException; a key server's empty flags
+                // field means no flag, read as unknown as the user IDs of search results are.
+                Trust = (KeyTrustLevel)(searchKeys && data[offsetA].Length == 0 ? 'o' : data[offsetA][0]);
 
                 switch (Trust)
                 {

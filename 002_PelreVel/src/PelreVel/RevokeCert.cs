@@ -108,9 +108,10 @@ namespace PelreVel
 
                     uint res;
                     // A code that fails to parse gives 0 and is left unchecked. Only the low byte
-                    // of the code is kept.
+                    // of the code is kept. The packet holds the OpenPGP code (1 superseded,
+                    // 2 compromised), the enum gpg's menu order (1 compromised, 2 superseded).
                     UInt32.TryParse(dummy, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out res);
-                    this.ReasonCategory = (ERevoReasonCategory)(byte)res;
+                    this.ReasonCategory = res == 1 ? ERevoReasonCategory.KeySuperseded : res == 2 ? ERevoReasonCategory.KeyCompromised : (ERevoReasonCategory)(byte)res;
                     // The reason text is taken from inside the parentheses, up to the "))" that
                     // ends it.
                     this.Reason = curItem.Substring(lenght + 1, end - (lenght + 1));
