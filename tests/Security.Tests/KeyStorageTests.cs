@@ -94,6 +94,23 @@ namespace Security.Tests
             }
         }
 
+        // L13: the typed list finds its items by type.
+        [Fact]
+        public void MultiTypeListFindsItemsByType()
+        {
+            var list = new MultiTypeList(new System.Collections.Generic.List<object> { 1, "a", 2.5, "b", 3 });
+            Assert.Equal(new[] { typeof(int), typeof(string), typeof(double) }, list.AllTypes());
+            Assert.Equal("a", list.FirstOfType<string>());
+            Assert.Equal(3, list.FirstOfType<int>(1));
+            Assert.Equal(0, list.FirstOfType<int>(1, 3));
+            Assert.Equal("b", list.LastOfType<string>());
+            Assert.Equal("a", list.LastOfType<string>(2));
+            Assert.Equal(new[] { 1, 3 }, list.AllIndexesOfType(typeof(string)));
+            Assert.Equal(new[] { 1, 3 }, list.AllOfType<int>());
+            Assert.Equal(5, list.AllOfType<object>().Count);
+            Assert.Null(list.FirstOfType<Uri>());
+        }
+
         [Fact]
         public void Radix64ArmorsWithCrc24AndRoundTrips()
         {
