@@ -53,6 +53,15 @@ namespace KeyServer
         {
             return Op != null && Search != null;
         }
+
+        /// <summary>
+        /// Whether the search names the key exactly: its primary user ID, mail address, key IDs or fingerprint.
+        /// </summary>
+        public bool MatchesExactly(PrimaryKey key)
+        {
+            return key.UserID.Value == Search || key.UserID.MailAddress == Search || key.ShortKeyID == Search ||
+                key.LongKeyID == Search || key.Fingerprint == Search;
+        }
     }
 
     public class HkpRequestIndex : HkpRequest

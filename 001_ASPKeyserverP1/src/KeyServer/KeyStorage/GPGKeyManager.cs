@@ -62,9 +62,7 @@ namespace KeyServer.KeyStorage
                 {
                     PrimaryKey current = keys[i].Item1;
 
-                    if (current != null && current.UserID.Value != request.Search &&
-                        current.UserID.MailAddress != request.Search && current.ShortKeyID != request.Search &&
-                        current.LongKeyID != request.Search && current.Fingerprint != request.Search)
+                    if (current != null && !request.MatchesExactly(current))
                     {
                         keys.RemoveAt(i);
                         i--;

@@ -20,10 +20,9 @@ namespace KeyServer.KeyStorage.Seperated
         public List<Tuple<PrimaryKey, OpResult>> Index(HkpRequest request)
         {
             List<Tuple<PrimaryKey, OpResult>> keys = new List<Tuple<PrimaryKey, OpResult>>();
-            foreach (PrimaryKey key in FindKeys(request.Search))
+            foreach (PrimaryKey key in ParseAll(Storage.Find(request.Search)))
             {
-                if (!request.Exact || key.UserID.Value == request.Search || key.UserID.MailAddress == request.Search ||
-                    key.ShortKeyID == request.Search || key.LongKeyID == request.Search || key.Fingerprint == request.Search)
+                if (!request.Exact || request.MatchesExactly(key))
                     keys.Add(new Tuple<PrimaryKey, OpResult>(key, OpResult.Success));
             }
             return keys;
@@ -35,10 +34,7 @@ namespace KeyServer.KeyStorage.Seperated
             List<string> armors = Storage.Find(search);
             if (armors.Count == 0)
                 return null;
-            List<Tuple<PrimaryKey, OpResult>> keys = new List<Tuple<PrimaryKey, OpResult>>();
-            foreach (string armor in armors)
-                foreach (PrimaryKey key in Parser.ParseKeyBlock(armor))
-                    keys.Add(new Tuple<PrimaryKey, OpResult>(key, OpResult.Success));
+            List<Tuple<PrimaryKey, OpResult>> keys = ParseAll(armors).ConvertAll(key => new Tuple<PrimaryKey, OpResult>(key, OpResult.Success));
             return new Tuple<string, List<Tuple<PrimaryKey, OpResult>>>(Radix64.PublicKeyArmor(Radix64.CombineArmor(armors)), keys);
         }
 
@@ -53,10 +49,10 @@ namespace KeyServer.KeyStorage.Seperated
             return result.Count > 0 ? result : null;
         }
 
-        private List<PrimaryKey> FindKeys(string search)
+        private List<PrimaryKey> ParseAll(List<string> armors)
         {
             List<PrimaryKey> keys = new List<PrimaryKey>();
-            foreach (string armor in Storage.Find(search))
+            foreach (string armor in armors)
                 keys.AddRange(Parser.ParseKeyBlock(armor));
             return keys;
         }

@@ -41,13 +41,13 @@ namespace KeyServer.KeyStorage.Seperated
 
         public List<string> Find(string search)
         {
-            return Query("SELECT armor FROM pgpkeys WHERE searchtext LIKE @pattern ORDER BY fingerprint",
-                "%" + (search ?? "").ToLowerInvariant() + "%").Select(row => row[0]).ToList();
+            return Query("SELECT armor FROM pgpkeys WHERE searchtext LIKE @pattern ORDER BY fingerprint", Pattern(search))
+                .Select(row => row[0]).ToList();
         }
 
         public bool Remove(string search)
         {
-            List<string[]> rows = Query("SELECT fingerprint FROM pgpkeys WHERE searchtext LIKE @pattern", "%" + search.ToLowerInvariant() + "%");
+            List<string[]> rows = Query("SELECT fingerprint FROM pgpkeys WHERE searchtext LIKE @pattern", Pattern(search));
             if (rows.Count != 1)
                 return false;
             return Execute("DELETE FROM pgpkeys WHERE fingerprint = @fingerprint", rows[0][0]) == 1;
@@ -58,7 +58,15 @@ namespace KeyServer.KeyStorage.Seperated
             Execute("DELETE FROM pgpkeys");
         }
 
-        private string ArmorOf(string fingerprint)
+        /// <summary>
+        /// The LIKE pattern for keys whose search text contains search.
+        /// </summary>
+        private static string Pattern(string search)
+        {
+            return "%" + (search ?? "").ToLowerInvariant() + "%";
+        }
+
+                private string ArmorOf(string fingerprint)
         {
             return Query("SELECT armor FROM pgpkeys WHERE fingerprint = @fingerprint", fingerprint).Select(row => row[0]).FirstOrDefault();
         }
