@@ -167,12 +167,13 @@ namespace Security.Tests
                 string me, other;
                 using (var home = new GpgHome())
                 {
-                    me = home.MakeKey("Abe Backup <abe@backup.example>");
+                    me = home.MakeKey("Abe Backup <abe@backup.example>", "rsa2048", "abe-pass");
+                    home.Passphrase = "abe-pass";
                     other = home.MakeKey("Bea Backup <bea@backup.example>");
                     home.Gpg("--import-ownertrust", other + ":5:\n");
                     GnuPG.ExportKeyringData(backup);
                 }
-                using (var empty = new GpgHome())
+                using (var empty = new GpgHome { Passphrase = "abe-pass" })
                 {
                     GnuPG.ImportKeyringData(backup);
                     Assert.Contains(me, empty.Gpg("--with-colons --list-secret-keys"));

@@ -3712,7 +3712,7 @@ namespace PelreVel
         {
             using (GnuPGWrapper gpgw = new GnuPGWrapper())
             {
-                GnuPGWrapperConfig gnuPGConf = new GnuPGWrapperConfig(EGetData.BaseData);
+                GnuPGWrapperConfig gnuPGConf = new GnuPGWrapperConfig(EGetData.BaseWithPassphrase);
                 gpgw.LoggingMethod = new GnuPGWrapper.LoggingDelegate(FensatecLogger.LogString);
                 gpgw.BinDirectory = gnuPGConf.BinDirectory;
                 gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
@@ -3729,6 +3729,8 @@ namespace PelreVel
                 gpgw.OutputFile = Path.Combine(gpgKeyringTempPath, "public.key");
                 gpgw.Execute(out result, 0, new string[] {});
 
+                // GnuPG 2 asks for the passphrase to export a protected secret key.
+                gpgw.Passphrase = gnuPGConf.Passphrase;
                 gpgw.Command = Commands.ExportSecretKey;
                 gpgw.OutputFile = Path.Combine(gpgKeyringTempPath, "secret.key");
                 gpgw.Execute(out result, 0, new string[] {});
@@ -3743,7 +3745,7 @@ namespace PelreVel
         {
             using (GnuPGWrapper gpgw = new GnuPGWrapper())
             {
-                GnuPGWrapperConfig gnuPGConf = new GnuPGWrapperConfig(EGetData.BaseData);
+                GnuPGWrapperConfig gnuPGConf = new GnuPGWrapperConfig(EGetData.BaseWithPassphrase);
                 gpgw.LoggingMethod = new GnuPGWrapper.LoggingDelegate(FensatecLogger.LogString);
                 gpgw.BinDirectory = gnuPGConf.BinDirectory;
                 gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
@@ -3760,6 +3762,8 @@ namespace PelreVel
                 {
                     FensatecLogger.LogException(ex);
                 }
+                // GnuPG 2 asks for the passphrase to import a protected secret key.
+                gpgw.Passphrase = gnuPGConf.Passphrase;
                 try
                 {
                     gpgw.Execute(out result, 0, new[] {Path.Combine(gpgKeyringTempPath, "secret.key")});
