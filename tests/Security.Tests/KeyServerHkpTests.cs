@@ -84,6 +84,8 @@ namespace Security.Tests
             using (var home = new GpgHome())
             {
                 string fpr = home.MakeKey("Hugo Table <hugo@table.example>");
+                string signer = home.MakeKey("Ines Signer <ines@table.example>");
+                home.Gpg("--default-key " + signer + " --quick-sign-key " + fpr);
                 _server.AddKey(home.Gpg("--armor --export " + fpr));
 
                 string shortIndex = _server.Text(_server.Get("/pks/lookup?op=index&search=hugo@table.example"));
@@ -94,6 +96,8 @@ namespace Security.Tests
                 Assert.Contains("Fingerprint</th>", verbose);
                 Assert.Contains("Cyan:", verbose);
                 Assert.Contains("pubverbose", verbose);
+                // the certification by another key on the primary user ID
+                Assert.Contains("/pks/details.aspx?search=" + signer.Substring(24), verbose);
             }
         }
 

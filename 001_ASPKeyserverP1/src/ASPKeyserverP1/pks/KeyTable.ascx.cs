@@ -95,6 +95,7 @@ namespace ASPKeyserverP1.pks
                 // with its signatures, then each subkey with its signatures.
                 table.Rows.Add(RowForVindexPrimaryKeyHeader(key));
                 RowsForVindexSignable(key, table);
+                RowsForVindexSignable(key.UserID, table);
                 //now, generate rows for primary key additional uids
                 foreach (UserID uid in key.AdditionalUserIDs)
                 {
