@@ -77,9 +77,9 @@ namespace Security.Tests
         /// <summary>
         /// Makes a key pair without passphrase; returns its fingerprint.
         /// </summary>
-        public string MakeKey(string uid, string algo = "rsa2048", string passphrase = "")
+        public string MakeKey(string uid, string algo = "rsa2048", string passphrase = "", string usage = "sign,encr")
         {
-            Gpg("--passphrase \"" + passphrase + "\" --quick-gen-key \"" + uid + "\" " + algo + " sign,encr 0");
+            Gpg("--passphrase \"" + passphrase + "\" --quick-gen-key \"" + uid + "\" " + algo + " " + usage + " 0");
             return Fingerprint(uid);
         }
 

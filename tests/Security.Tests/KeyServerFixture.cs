@@ -69,6 +69,11 @@ namespace Security.Tests
             return Send(request, credentials);
         }
 
+        public HttpResponseMessage Post(string pathAndQuery, string credentials = null)
+        {
+            return Send(new HttpRequestMessage(HttpMethod.Post, BaseUrl + pathAndQuery), credentials);
+        }
+
         /// <summary>
         /// Sends with HTTP Basic credentials ("user:password") for the sign-in stand-in.
         /// </summary>

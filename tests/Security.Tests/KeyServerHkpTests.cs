@@ -49,7 +49,7 @@ namespace Security.Tests
                 Assert.Equal("info:1:1", lines[0]);
                 Assert.StartsWith("pub:" + fpr.Substring(24) + ":1:2048:", lines[1]);
                 Assert.Equal(2, lines.Count(l => l.StartsWith("uid:")));
-                Assert.Contains("uid:Frank%20Index%20%3Cfrank@index.example%3E:::", lines);
+                Assert.Contains("uid:Frank%20Index%20%3Cfrank%40index.example%3E:::", lines);
                 Assert.StartsWith("pub:" + fpr + ":", _server.Text(_server.Get("/pks/lookup?op=vindex&options=mr&search=frank@index.example")).Split('\n')[1]);
             }
         }
@@ -110,7 +110,7 @@ namespace Security.Tests
             {
                 string fpr = home.MakeKey("Lena Rules <lena@rules.example>");
                 Assert.Contains("Successfully added", _server.Text(_server.AddKey(home.Gpg("--armor --export " + fpr))));
-                _server.Get("/pks/delete?search=" + fpr);
+                _server.Post("/pks/delete?search=" + fpr);
                 Assert.Equal(HttpStatusCode.OK, _server.Get("/pks/lookup?op=get&search=" + fpr).StatusCode);
                 Assert.Equal("info:1:0", _server.Text(_server.Get("/pks/lookup?op=index&options=mr&search=")).Trim());
                 Assert.Equal(HttpStatusCode.BadRequest, _server.Get("/pks/delete").StatusCode);

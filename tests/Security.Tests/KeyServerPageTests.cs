@@ -101,15 +101,19 @@ namespace Security.Tests
             {
                 string fpr = home.MakeKey("Quinn Delete <quinn@delete.example>");
                 _server.AddKey(home.Gpg("--armor --export " + fpr));
-                _server.Get("/pks/delete?search=" + fpr, User);
+                _server.Post("/pks/delete?search=" + fpr, User);
+                Assert.Equal(HttpStatusCode.OK, _server.Get("/pks/lookup?op=get&search=" + fpr).StatusCode);
+                // A page that only loads the address removes nothing, not even for an admin.
+                Assert.Equal(HttpStatusCode.MethodNotAllowed, _server.Get("/pks/delete?search=" + fpr, Admin).StatusCode);
                 Assert.Equal(HttpStatusCode.OK, _server.Get("/pks/lookup?op=get&search=" + fpr).StatusCode);
 
                 Assert.DoesNotContain("DeleteButton", Html("/pks/details.aspx?search=" + fpr, User));
                 string details = Html("/pks/details.aspx?search=" + fpr, Admin);
                 Assert.Contains("DeleteButton", details);
                 var delete = _server.PostBack("/pks/details.aspx?search=" + fpr, details, Fields("DeleteButton", "Delete"), "", Admin);
+                Assert.Equal(HttpStatusCode.TemporaryRedirect, delete.StatusCode);
                 Assert.Equal("/pks/delete?search=" + fpr, delete.Headers.Location.OriginalString);
-                Assert.Equal("/", _server.Get(delete.Headers.Location.OriginalString, Admin).Headers.Location.OriginalString);
+                Assert.Equal("/", _server.Post(delete.Headers.Location.OriginalString, Admin).Headers.Location.OriginalString);
                 Assert.Equal(HttpStatusCode.NotFound, _server.Get("/pks/lookup?op=get&search=" + fpr).StatusCode);
             }
         }
@@ -158,6 +162,20 @@ namespace Security.Tests
                 Assert.Contains("<httpHandlers>", config);
 
                 Assert.Contains("failed because: Forbidden", _server.Text(_server.AddKey(new GpgHomeKey().Armor)));
+                // Nor does a refused key reach the keyring while other requests come in.
+                using (var home = new GpgHome())
+                {
+                    var requests = new List<System.Threading.Tasks.Task>();
+                    for (int i = 0; i < 8; i++)
+                    {
+                        string armor = home.Gpg("--armor --export " + home.MakeKey("Race " + i + " <race" + i + "@race.example>", "ed25519", "", "sign"));
+                        requests.Add(System.Threading.Tasks.Task.Run(() => _server.AddKey(armor)));
+                        for (int j = 0; j < 5; j++)
+                            requests.Add(System.Threading.Tasks.Task.Run(() => _server.Get("/pks/lookup?op=index&options=mr&search=none")));
+                    }
+                    System.Threading.Tasks.Task.WaitAll(requests.ToArray());
+                    Assert.Equal("info:1:0", _server.Text(_server.Get("/pks/lookup?op=index&options=mr&search=race.example", Admin)).Trim());
+                }
                 Assert.Equal(new[] { "This feature is turned off.", "Everyone may do this", "Only Keyserver Administrators may do this" }, Selected(Html("/settings.aspx", Admin)));
             }
             finally
@@ -182,7 +200,10 @@ namespace Security.Tests
         {
             _server.AddKey(new GpgHomeKey().Armor);
             string page = Html("/BunchOfButtons.aspx");
+            // Only admins may empty it.
             Assert.Equal("/", _server.PostBack("/BunchOfButtons.aspx", page, Fields("ClearKeys", "Clear all keys")).Headers.Location.OriginalString);
+            Assert.NotEqual("info:1:0", _server.Text(_server.Get("/pks/lookup?op=index&options=mr&search=", Admin)).Trim());
+            Assert.Equal("/", _server.PostBack("/BunchOfButtons.aspx", page, Fields("ClearKeys", "Clear all keys"), "", Admin).Headers.Location.OriginalString);
             Assert.Equal("info:1:0", _server.Text(_server.Get("/pks/lookup?op=index&options=mr&search=", Admin)).Trim());
         }
 

@@ -23,7 +23,9 @@ namespace ASPKeyserverP1
 
         protected void ClearKeys_Click(object sender, EventArgs e)
         {   
-            _keymgr.Clear();
+            // Only the admins (the members of allowedRoles) may empty the keyring.
+            if (User.IsInRole(ConfigHelper.Instance.AllowedRoles))
+                _keymgr.Clear();
             
             Context.Response.Redirect("/");
         }

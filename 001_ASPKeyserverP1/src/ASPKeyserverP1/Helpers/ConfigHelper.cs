@@ -24,8 +24,8 @@ namespace ASPKeyserverP1.Helpers
         }
 
         /// <summary>
-        /// Static so all writers share one lock, even if further instances are created through the
-        /// public constructor.
+        /// Static so all readers and writers share one lock, even if further instances are created
+        /// through the public constructor.
         /// </summary>
         private static object writeLock = new object();
         Configuration rootWebConfig;
@@ -114,13 +114,17 @@ namespace ASPKeyserverP1.Helpers
         }
 
         /// <summary>
-        /// Returns null for a missing key, which GetAccessLevel turns into AdminOnly.
+        /// Returns null for a missing key, which GetAccessLevel turns into AdminOnly. Read under the
+        /// writers' lock, since the shared collection is not safe to read while it is changed.
         /// </summary>
         private string GetSetting(string key)
         {
-            KeyValueConfigurationElement setting = rootWebConfig.AppSettings.Settings[key];
-            if (setting != null) return setting.Value;
-            else return null;
+            lock (writeLock)
+            {
+                KeyValueConfigurationElement setting = rootWebConfig.AppSettings.Settings[key];
+                if (setting != null) return setting.Value;
+                else return null;
+            }
         }
 
         /// <summary>

@@ -139,7 +139,10 @@ namespace ASPKeyserverP1.pks
 
         protected void DeleteButton_Click(object sender, EventArgs e)
         {
-            this.Context.Response.Redirect("/pks/delete?search=" + HttpUtility.UrlEncode(_key.Fingerprint));
+            // 307 keeps the button's POST, which /pks/delete requires.
+            this.Context.Response.StatusCode = 307;
+            this.Context.Response.RedirectLocation = "/pks/delete?search=" + HttpUtility.UrlEncode(_key.Fingerprint);
+            this.Context.Response.End();
         }
 
         protected void DownloadButton_Click(object sender, EventArgs e)

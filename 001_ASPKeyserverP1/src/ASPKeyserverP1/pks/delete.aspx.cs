@@ -35,6 +35,16 @@ namespace ASPKeyserverP1.pks
                 return;
             }
 
+            // A key is removed only by a POST (the Delete button on the details page), never by a
+            // page that merely loads this address.
+            if (context.Request.HttpMethod != "POST")
+            {
+                context.Response.StatusCode = 405;
+                context.Response.AddHeader("Allow", "POST");
+                Global.WriteStringToResponse("Delete requires a POST request.", context.Response);
+                return;
+            }
+
             string search = context.Request.QueryString.Get("search");
             OpResult result = keyManager.Remove(search);
             if (result == OpResult.Success)

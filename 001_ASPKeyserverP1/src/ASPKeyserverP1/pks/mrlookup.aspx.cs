@@ -75,7 +75,8 @@ namespace ASPKeyserverP1.pks
 
         protected string GenerateMrUidIndex(UserID uid)
         {
-            return string.Format("uid:{0}:{1}:{2}:{3}\n", Uri.EscapeUriString(uid.ValueOriginal), string.Empty, string.Empty, string.Empty);
+            // Escaped as data, so that a colon or percent sign in the user ID cannot split the record.
+            return string.Format("uid:{0}:{1}:{2}:{3}\n", Uri.EscapeDataString(uid.ValueOriginal), string.Empty, string.Empty, string.Empty);
         }
 
         protected string GenerateMrKeyIndex(PrimaryPublicKey key, bool withFingerPrint)

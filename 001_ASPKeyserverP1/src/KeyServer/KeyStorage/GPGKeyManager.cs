@@ -33,8 +33,17 @@ namespace KeyServer.KeyStorage
 
             _authInfo = authInfo;
 
-            GnuPG.ConfigDataCallBack = new GnuPG.ConfigDelegate(PelreVel_ConfigDataCallback);
-            GnuPG.GetCommentCallBack = GetComment;
+            // Under the write lock, so that it cannot swap the temp home's callback out while Add runs.
+            rwLock.EnterWriteLock();
+            try
+            {
+                GnuPG.ConfigDataCallBack = new GnuPG.ConfigDelegate(PelreVel_ConfigDataCallback);
+                GnuPG.GetCommentCallBack = GetComment;
+            }
+            finally
+            {
+                rwLock.ExitWriteLock();
+            }
 
             TempHomeDir = Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "GupEKeyserver", "gpgHomeTemp");
             if(!Directory.Exists(TempHomeDir))
@@ -224,10 +233,13 @@ namespace KeyServer.KeyStorage
             try
             {   
                 List<Tuple<PrimaryKey, OpResult>>remove = List(search);
+                if (remove.Count == 0)
+                    return OpResult.NotFound;
                 if (remove.Count != 1)
                     return OpResult.TooMany;
 
-                if (!_authInfo.MayDelete(remove[0].Item1))
+                // A key the user may not download is listed without its data (null).
+                if (remove[0].Item1 == null || !_authInfo.MayDelete(remove[0].Item1))
                     return OpResult.Forbidden;
                 
                 rwLock.EnterWriteLock();

@@ -10,6 +10,7 @@ namespace KeyServer.KeyStorage
         Forbidden,
         Error,
         TooMany,
-        UnknownError
+        UnknownError,
+        NotFound
     }
 }
