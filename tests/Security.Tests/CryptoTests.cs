@@ -36,6 +36,11 @@ namespace Security.Tests
                 string packets = GnuPG.ListPackets(Encoding.ASCII.GetBytes(encrypted));
                 Assert.Contains("keyid " + bob.Substring(24), packets);
                 Assert.Equal("hello bob", home.Gpg("--decrypt", encrypted).Trim());
+                // Text indented in a mail from its first line on loses the indentation before gpg sees it.
+                string indented = string.Join("\r\n", encrypted.Replace("\r", "").TrimEnd().Split('\n').Select(l => "  " + l));
+                var args = new object[] { indented, null, null, null, null, 0, false };
+                typeof(GnuPG).GetMethod("Decrypt", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, args);
+                Assert.Equal("hello bob", ((string)args[1]).Trim());
 
                 GnuPG.Encrypt(new[] { alice }, "note to self", out encrypted, true);
                 string status = home.Gpg("--passphrase " + AlicePass + " --status-fd 1 --decrypt", encrypted);
@@ -71,6 +76,8 @@ namespace Security.Tests
                 Assert.Equal(plain, File.ReadAllBytes(path));
                 GnuPG.DecryptFile(File.ReadAllBytes(binary), out decrypted, out ei, out si);
                 Assert.Equal(GnuPG.SignInfo.NotSigned, si);
+                // Data with no name to be read decrypts to nothing.
+                Assert.Equal("", GnuPG.DecryptFile(Encoding.ASCII.GetBytes("no pgp data"), null));
             }
         }
 
@@ -121,6 +128,10 @@ namespace Security.Tests
                 File.WriteAllText(file, "other terms");
                 GnuPG.VerifyFile(file + ".sig", file, out si, out info);
                 Assert.Equal(GnuPG.SignInfo.SignBad, si);
+                // Signing again replaces the old signature.
+                GnuPG.SignFile(file, true);
+                GnuPG.VerifyFile(file + ".sig", file, out si, out info);
+                Assert.Equal(GnuPG.SignInfo.SignOK, si);
 
                 string attached = Path.Combine(home.Dir, "attached.gpg");
                 home.Gpg("--passphrase " + AlicePass + " --output " + attached + " --sign " + file);

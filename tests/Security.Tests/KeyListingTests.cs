@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -86,6 +87,26 @@ namespace Security.Tests
             Assert.Equal(3072, sub.KeyLength);
             Assert.Equal("FFFF456789ABCDEF0123CCCCCCCCDDDDDDDD", sub.Fingerprint);
             Assert.Equal("22222222", keys[1].ShortKeyID);
+
+            // A uid or fpr line with too few fields drops only its key.
+            string pubAndFpr = string.Join("\n", Good.Split('\n').Take(2)) + "\n";
+            Assert.Equal("22222222", Parse(pubAndFpr + "uid:u:\n" + Good.Replace("AAAAAAAABBBBBBBB", "1111111122222222")).Single().ShortKeyID);
+            Assert.Equal("22222222", Parse(Good.Replace(":0123456789ABCDEF0123AAAAAAAABBBBBBBB:", "") + Good.Replace("AAAAAAAABBBBBBBB", "1111111122222222")).Single().ShortKeyID);
+            // Validity: 'u' is valid, 'i' (invalid) is not.
+            Assert.Equal(KeyValidity.Valid, key.Validity);
+            Assert.Equal(KeyValidity.Invalid, ((PrimaryPublicKey)Parse(Good.Replace("pub:u:", "pub:i:"))[0]).Validity);
+            // A key without user ID has no address.
+            Assert.Empty(Parse(pubAndFpr)[0].GetAllEmailAddresses());
+        }
+
+        // L2: key pairs are equal when one of short ID, fingerprint or mail is, and then hash alike.
+        [Fact]
+        public void KeyPairsAreEqualByAnyOneId()
+        {
+            var pair = new KeyPair("a@x.example", "A", "11111111", "FPR");
+            var sameFingerprint = new KeyPair("b@y.example", "B", "22222222", "fpr");
+            Assert.True(pair == sameFingerprint);
+            Assert.Single(new HashSet<KeyPair> { pair, sameFingerprint });
         }
 
         [Fact]

@@ -28,6 +28,17 @@ namespace Security.Tests
                 string revocation = File.ReadAllText(Path.Combine(home.Dir, "openpgp-revocs.d", fpr + ".rev")).Replace(":-----BEGIN", "-----BEGIN");
                 string binaryKey = Path.Combine(home.Dir, "key.gpg");
                 home.Gpg("--output " + binaryKey + " --export " + fpr);
+                string clearsigned = home.Gpg("--clearsign", "signed text\n");
+                // The revocation in the new packet format: tag 0xC2 and a one-octet length.
+                string edFpr = home.MakeKey("Ed New <ed@data.example>", "ed25519", "", "sign");
+                string revFile = Path.Combine(home.Dir, "ed.rev");
+                home.Gpg("--output " + revFile + " --dearmor", File.ReadAllText(Path.Combine(home.Dir, "openpgp-revocs.d", edFpr + ".rev")).Replace(":-----BEGIN", "-----BEGIN"));
+                byte[] rev = File.ReadAllBytes(revFile);
+                Assert.Equal(0x88, rev[0]);
+                rev[0] = 0xC2;
+                uint crc = new PgpBlock().CalcCRC(rev);
+                string newFormatRevocation = "-----BEGIN PGP PUBLIC KEY BLOCK-----\n\n" + Convert.ToBase64String(rev) + "\n=" +
+                    Convert.ToBase64String(new[] { (byte)(crc >> 16), (byte)(crc >> 8), (byte)crc }) + "\n-----END PGP PUBLIC KEY BLOCK-----\n";
 
                 foreach (bool internalParser in new[] { false, true })
                 {
@@ -43,6 +54,9 @@ namespace Security.Tests
                         Assert.True(revo.IsRevoCert, "revocation, internal parser: " + internalParser);
                         Assert.False(revo.IsSignatureFile);
                         Assert.True(new PGPFile("just text").IsUnknown);
+                        Assert.True(new PGPFile(clearsigned).IsSigned, "clearsigned, internal parser: " + internalParser);
+                        Assert.True(new PGPFile(clearsigned.TrimEnd()).IsSigned, "clearsigned without final newline, internal parser: " + internalParser);
+                        Assert.True(new PGPFile(newFormatRevocation).IsRevoCert, "new format revocation, internal parser: " + internalParser);
                     }
                     finally
                     {
@@ -89,6 +103,8 @@ namespace Security.Tests
                 var bad = new PgpBlock();
                 new PgpParserStandard().Parse(wrongCrc, bad);
                 Assert.False(bad.TestBase64AndCRC());
+                // A short payload whose checksum fits at no offset is no block.
+                Assert.False(new PgpParserComplicated().Parse("-----BEGIN PGP MESSAGE-----\nVersion: x\n\nAAAA\n=abcd\n-----END PGP MESSAGE-----\n", new PgpBlock()));
             }
         }
     }

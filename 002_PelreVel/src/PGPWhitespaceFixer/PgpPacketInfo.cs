@@ -187,16 +187,12 @@ namespace PGPWhitespaceFixer {
             ELengthBytes o_eLengthBytes = ELengthBytes.eLB_Unknown;
 
             if( IsNewPacketFormat( byData[uiOffset] ) ) {
-                // New format takes its length bytes from the low two bits of the tag, the same as
-                // old format; those bits belong to the tag number, so this can disagree with
-                // CalcPacketLengths.
-                int iByte = ( byData[uiOffset] & 3 );
-                switch( iByte ) {
-                    case 0: o_eLengthBytes = ELengthBytes.eOld_1; break;
-                    case 1: o_eLengthBytes = ELengthBytes.eOld_2; break;
-                    case 2: o_eLengthBytes = ELengthBytes.eNew_5; break;
-                    default: break;
-                }
+                // New format takes its length bytes from the first length octet, as
+                // CalcPacketLengths does; the low bits of the tag belong to the tag number.
+                int iByte = byData[uiOffset + 1];
+                if( iByte < 192 ) o_eLengthBytes = ELengthBytes.eNew_1;
+                else if( iByte < 224 ) o_eLengthBytes = ELengthBytes.eNew_2;
+                else if( iByte == 255 ) o_eLengthBytes = ELengthBytes.eNew_5;
 
             } else {
                 switch( byData[uiOffset] & 3 ) {//Cut off the first 6 bits

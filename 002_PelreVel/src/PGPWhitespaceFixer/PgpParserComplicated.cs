@@ -103,11 +103,11 @@ namespace PGPWhitespaceFixer
 				{
                     bRecovered = false;
 					// we might have to skip some HTML-Tags
-					for (int pos = 2; pos < 100 && !bRecovered; pos++)
+					for (int pos = 2; pos < 100 && iColon + pos <= rawData.Length && !bRecovered; pos++)
 					{
 						// Offset 2 skips the colon and at least one separator character. Offsets
 						// up to 99 allow for leftover header text between the colon and the
-						// payload.
+						// payload, as far as the text goes.
 						int length = rawData.Length-(iColon+pos);
 						pgpBlock.Base64Data = new StringBuilder(rawData, iColon + pos, length, length);
                         bRecovered = pgpBlock.TestBase64AndCRC();
@@ -147,17 +147,17 @@ namespace PGPWhitespaceFixer
                 int followingField = -1;
                 int fieldNumber = 0;
 
-                // search field
-                for(; currentField < 0 && fieldNumber < _knownHeaderFields.Length; fieldNumber++)
-                    currentField = headers.IndexOf(_knownHeaderFields[fieldNumber]);
+                // search field: the one that comes first in the text
+                for(; fieldNumber < _knownHeaderFields.Length; fieldNumber++)
+                    currentField = Earliest(currentField, headers.IndexOf(_knownHeaderFields[fieldNumber]));
 
                 // no valid header found => exit
 				if (currentField < 0)
 					break;
 
-                // search next field
-                for (fieldNumber = 0; followingField < 0 && fieldNumber < _knownHeaderFields.Length; fieldNumber++)
-                    followingField = headers.IndexOf(_knownHeaderFields[fieldNumber], currentField + 1);
+                // search next field: the nearest one after it
+                for (fieldNumber = 0; fieldNumber < _knownHeaderFields.Length; fieldNumber++)
+                    followingField = Earliest(followingField, headers.IndexOf(_knownHeaderFields[fieldNumber], currentField + 1));
 
                 // extract field
                 string field;
@@ -170,7 +170,7 @@ namespace PGPWhitespaceFixer
                 }
                 else
                 {
-                    field = headers;
+                    field = headers.Substring(currentField);
                     headers = "";
                 }
 
@@ -183,6 +183,14 @@ namespace PGPWhitespaceFixer
             }
         }
 
+
+		/// <summary>
+		/// The smaller of two positions, where -1 means not found.
+		/// </summary>
+		private static int Earliest(int position, int found)
+		{
+			return found >= 0 && (position < 0 || found < position) ? found : position;
+		}
 
 		private static bool IsPgpHeaderLine(string line)
 		{

@@ -7,7 +7,7 @@ namespace PGPWhitespaceFixer
         /// <summary>
         /// A state machine that walks the lines in order: wait for the BEGIN line, then armor
         /// headers up to the first blank line, then base64 data up to the "=" CRC line, then the
-        /// END line. The returned value is always false.
+        /// END line. Returns true when the END line was reached.
         /// </summary>
         public bool Parse(string sRawData, PgpBlock block)
         {
@@ -16,8 +16,8 @@ namespace PGPWhitespaceFixer
             var data = sRawData.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
             PgpBlock.ESection section = PgpBlock.ESection.EWaitingForStart;
 
-            // Input with six lines or fewer is left unparsed and the block stays empty.
-            if (data.Length > 6) //armored files have at least six lines
+            // Input with four lines or fewer is left unparsed and the block stays empty.
+            if (data.Length > 4) //armored files have at least five lines
             {
                 //parse information
                 for (int i = 0; i < data.Length; i++)
@@ -80,6 +80,7 @@ namespace PGPWhitespaceFixer
                             {
                                 block.BlockFooter = sLine;
                                 section = PgpBlock.ESection.EDone;
+                                bHasPGPInformation = true;
                             }
                             break;
                     }

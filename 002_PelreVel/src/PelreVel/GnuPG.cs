@@ -1117,7 +1117,7 @@ namespace PelreVel
                                     currentSignable = new UserID(pubLine[userIdIndex], keyTrustLevel);
                                     currentPrimaryKey.AddUserID(currentSignable as UserID);
                                 }
-                                catch (Exception ex) when (ex is ArgumentOutOfRangeException || ex is FormatException)
+                                catch (Exception ex) when (ex is ArgumentOutOfRangeException || ex is IndexOutOfRangeException || ex is FormatException)
                                 {
                                     // A uid line with too few fields, or one without its key, makes the whole current key
                                     // unusable, so the key is taken out of the result again.
@@ -1132,7 +1132,7 @@ namespace PelreVel
                                     if (currentKey != null)
                                         currentKey.Fingerprint = pubLine[9];
                                 }
-                                catch (System.ArgumentOutOfRangeException)
+                                catch (Exception ex) when (ex is ArgumentOutOfRangeException || ex is IndexOutOfRangeException)
                                 {
                                     if (currentKey is PrimaryKey)
                                     {
@@ -1730,48 +1730,50 @@ namespace PelreVel
             bool retVal = false;
 
             string sQuery = string.Format(@"select CommandLine, ExecutablePath from Win32_Process where Name='{0}'", cAgentExecutableName);
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(sQuery);
-            ManagementObjectCollection objectCollection = searcher.Get();
-            if (objectCollection.Count == 0)
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(sQuery))
+            using (ManagementObjectCollection objectCollection = searcher.Get())
             {
-                return true;    //agent must be started
-            }
-
-            GnuPGWrapperConfig gpgConf = new GnuPGWrapperConfig(EGetData.BaseData);
-
-            List<string> defaultArgs = GetAgentDefaultParameterList(gpgConf);
-            foreach (ManagementObject o in objectCollection)
-            {
-                // ToString throws when WMI returns no value for a field, for example for another
-                // user's process. StartGpgAgent catches that and skips the restart.
-                string cmdExePath = o["ExecutablePath"].ToString().ToLowerInvariant();
-                string cmdLineArgs = o["CommandLine"].ToString().ToLowerInvariant();
-                foreach (string argument in defaultArgs)
+                if (objectCollection.Count == 0)
                 {
-                    string argLower = argument.ToLowerInvariant();
-                    if (cmdLineArgs.Contains(argLower))
+                    return true;    //agent must be started
+                }
+
+                GnuPGWrapperConfig gpgConf = new GnuPGWrapperConfig(EGetData.BaseData);
+
+                List<string> defaultArgs = GetAgentDefaultParameterList(gpgConf);
+                foreach (ManagementObject o in objectCollection)
+                {
+                    // ToString throws when WMI returns no value for a field, for example for another
+                    // user's process. StartGpgAgent catches that and skips the restart.
+                    string cmdExePath = o["ExecutablePath"].ToString().ToLowerInvariant();
+                    string cmdLineArgs = o["CommandLine"].ToString().ToLowerInvariant();
+                    foreach (string argument in defaultArgs)
                     {
-                        // Replace removes every occurrence of the argument. Matching is
-                        // case-insensitive because both sides are lowercased.
-                        cmdLineArgs = cmdLineArgs.Replace(argLower, string.Empty).Trim();
+                        string argLower = argument.ToLowerInvariant();
+                        if (cmdLineArgs.Contains(argLower))
+                        {
+                            // Replace removes every occurrence of the argument. Matching is
+                            // case-insensitive because both sides are lowercased.
+                            cmdLineArgs = cmdLineArgs.Replace(argLower, string.Empty).Trim();
+                        }
+                        else
+                        {
+                            retVal = true;
+                            break;
+                        }
                     }
-                    else
+                    cmdLineArgs = cmdLineArgs.Replace("\"", "").Trim();
+                    if (cmdLineArgs != cmdExePath)
                     {
                         retVal = true;
+                    }
+                    if (retVal)
+                    {
                         break;
                     }
                 }
-                cmdLineArgs = cmdLineArgs.Replace("\"", "").Trim();
-                if (cmdLineArgs != cmdExePath)
-                {
-                    retVal = true;
-                }
-                if (retVal)
-                {
-                    break;
-                }
+                return retVal;
             }
-            return retVal;
         }
 
         private static string GetAgentDefaultParameterString(GnuPGWrapperConfig gpgConf)
@@ -1976,8 +1978,10 @@ namespace PelreVel
 				// We need to delete these whitespaces or prefix bytes and add them later to the decrypted string because charsets could be different
                 sPGPHtmlHeader = sEncrypted.Substring(0, sEncrypted.IndexOf(GPG_ENCRYPTION_HEADER));
 				// The indentation is taken to be what follows the last CRLF before the header, for
-				// example spaces that a mail client added to each quoted line.
-				sWhiteSpaces = sPGPHtmlHeader.Substring(sPGPHtmlHeader.LastIndexOf("\r\n") + 2);
+				// example spaces that a mail client added to each quoted line; without a CRLF, the
+				// whole prefix.
+				int iLastLineBreak = sPGPHtmlHeader.LastIndexOf("\r\n");
+				sWhiteSpaces = iLastLineBreak < 0 ? sPGPHtmlHeader : sPGPHtmlHeader.Substring(iLastLineBreak + 2);
 				sEncrypted = sEncrypted.Substring(sPGPHtmlHeader.Length);
 
 				int iFooter = sEncrypted.IndexOf(GPG_ENCRYPTION_FOOTER) + GPG_ENCRYPTION_FOOTER.Length;
@@ -2151,7 +2155,7 @@ namespace PelreVel
                 {
                     FileInfo fi = new FileInfo(fileDecrypted);
                     if (fi.Exists)
-                        fileDecrypted = Path.Combine(fi.DirectoryName, fi.Name.Replace(fi.Extension, "2" + fi.Extension));
+                        fileDecrypted = Path.Combine(fi.DirectoryName, Path.GetFileNameWithoutExtension(fi.Name) + "2" + fi.Extension);
                 }
 
                 // File.Delete does nothing when the file is absent. It throws when the directory
@@ -2216,6 +2220,9 @@ namespace PelreVel
             {
                 FensatecLogger.LogException(e);
             }
+            // Without a name to write to, nothing is decrypted.
+            if (string.IsNullOrEmpty(realFileName))
+                return "";
 
             string fileDecrypted = realFileName;
 		    // Relative names are placed in the temp directory. A path already inside the temp
@@ -2289,12 +2296,15 @@ namespace PelreVel
                 return;
 
             string ext = fi.Extension.ToLower();
-            // Contains, not equality, so ".exe", ".com" and ".bat" also match names such as
-            // ".combined". The user must confirm, and the default button is No.
-            if (ext.Contains("exe") || ext.Contains("com") || ext.Contains("bat"))
+            // Programs, installers and scripts that the shell would run. Contains, not equality, so
+            // ".exe", ".com" and ".bat" also match names such as ".combined". The user must
+            // confirm, and the default button is No.
+            string[] executableExtensions = { "exe", "com", "bat", "cmd", "scr", "pif", "cpl", "msi", "msp", "vbs", "vbe",
+                "js", "wsf", "wsh", "ps1", "hta", "jar", "lnk", "reg", "sh", "desktop", "run", "py", "pl" };
+            if (executableExtensions.Any(ext.Contains))
             {
                 string message = Properties.Resources.STR_EXEFILE_WARNING;
-                message = message.Replace("%FILENAME", Path.GetFileName(filePlain));
+                message = message.Replace("{0}", Path.GetFileName(filePlain));
                 DialogResult res = MessageBox.Show(message, Properties.Resources.STR_EXEFILE_WARNING_CAPTION, MessageBoxButtons.YesNo,
                     MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
                 if (res != DialogResult.Yes)
@@ -2729,6 +2739,8 @@ namespace PelreVel
                     gpgw.OutputFile = tempFile;
                     string output;
                     gpgw.Execute(out output, 0, new string[] { file });
+                    // A signature made before is replaced, as gpg itself replaces its output file.
+                    File.Delete(file + ".sig");
                     File.Move(tempFile, file + ".sig");
                 }
                 catch (Exception ex)

@@ -60,7 +60,8 @@ namespace PelreVel
             get
             {
                 // lazy load
-                if (string.IsNullOrEmpty(this._mailAddress))
+                // A key without a primary user id has no address.
+                if (string.IsNullOrEmpty(this._mailAddress) && UserID != null)
                 {
                     this._mailAddress = UserID.MailAddress;
                 }
@@ -271,8 +272,8 @@ namespace PelreVel
             List<string> eMails = GetAllEmailAddresses();
             if (eMails != null && eMails.Count > 0)
             {
-                // Only the search term is lower-cased. The stored addresses are compared exactly,
-                // so a stored address with upper case never matches.
+                // Only the search term is lower-cased: the stored addresses come lower-cased from
+                // UserID.MailAddress.
                 emailAddressToFind = emailAddressToFind.ToLower();
                 foreach (string curMail in eMails)
                 {

@@ -122,14 +122,15 @@ namespace PelreVel
         public static bool operator ==(KeyPair pair1, KeyPair pair2)
         {
             // Equal if any one of short ID, fingerprint or mail matches, so equality is not
-            // transitive. A null operand or field throws inside and returns false.
+            // transitive. A null field matches nothing; a null operand throws inside and returns
+            // false.
             try
             {
-                if (pair1.ShortKeyID.ToLower() == pair2.ShortKeyID.ToLower())
+                if (pair1.ShortKeyID != null && pair1.ShortKeyID.ToLower() == pair2.ShortKeyID?.ToLower())
                     return true;
-                if (pair1.Fingerprint.ToUpper() == pair2.Fingerprint.ToUpper())
+                if (pair1.Fingerprint != null && pair1.Fingerprint.ToUpper() == pair2.Fingerprint?.ToUpper())
                     return true;
-                if (pair1.MailAdress.ToLower() == pair2.MailAdress.ToLower())
+                if (pair1.MailAdress != null && pair1.MailAdress.ToLower() == pair2.MailAdress?.ToLower())
                     return true;
                 return false;
             }
@@ -167,16 +168,14 @@ namespace PelreVel
             return (this == obj.ToString());
         }
         /// <summary>
-        /// Hash code built from the key data
+        /// The same for every key pair
         /// </summary>
         /// <returns></returns>
         public override int GetHashCode()
         {
-            // The hash mixes all three fields, but == can be true when only one of them matches.
-            // Equal objects can therefore hash differently, which breaks dictionary and set
-            // lookups.
-            return (ShortKeyID + Fingerprint + MailAdress).GetHashCode() ^
-                (Algorithm + KeyLength.ToString() + ExpireDate.ToString("s")).GetHashCode(); //Not very usefull
+            // == is true when any one of short ID, fingerprint or mail matches, so no hash built
+            // from the key data is the same for all equal objects; one constant is.
+            return 0;
         }
     }
 }

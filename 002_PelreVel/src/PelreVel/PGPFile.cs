@@ -150,6 +150,9 @@ namespace PelreVel
                 }
                 else
                 {
+                    // The text is kept for the style check of signed messages, whichever parser lists
+                    // the packets.
+                    scontent = Encoding.ASCII.GetString(content);
                     if (UseInternalPacketParser)
                     {
                         var packetParser = new PGPWhitespaceFixer.PgpParserComplicated();
@@ -181,6 +184,9 @@ namespace PelreVel
                                 var beginofarmor = sContent.IndexOf("-----BEGIN", index);
                                 var endofarmor = sContent.IndexOf("-----END", index);
                                 var endofendofarmor = sContent.IndexOf("\n", endofarmor);
+                                // The last END line may end the text without a newline.
+                                if (endofendofarmor < 0)
+                                    endofendofarmor = sContent.Length;
                                 // A clearsigned header starts a block whose text is not armor, so
                                 // only the marker is recorded and the search jumps to the
                                 // following BEGIN, the signature block.

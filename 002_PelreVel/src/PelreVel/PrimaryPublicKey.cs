@@ -96,8 +96,14 @@ namespace PelreVel
                     case KeyTrustLevel.Revoked:
                         Validity = KeyValidity.Invalid;
                         break;
-                    default:
+                    case KeyTrustLevel.Marginal:
+                    case KeyTrustLevel.FullTrust:
+                    case KeyTrustLevel.Ultimate:
                         Validity = KeyValidity.Valid;
+                        break;
+                    default:
+                        // 'i' (invalid) and any other character gpg may add
+                        Validity = KeyValidity.Invalid;
                         break;
                 }
 
