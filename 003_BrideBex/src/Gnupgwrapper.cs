@@ -293,6 +293,9 @@ namespace BrideBex
 		/// </summary>
 		public void Dispose()
 		{
+			// The last call's process and its output reader hold handles until they are disposed.
+			_outputStream?.Dispose();
+			_process?.Dispose();
 			// Clearing StatusFile at the end makes a second call, e.g. from the finalizer, return
 			// here.
 			if (string.IsNullOrEmpty(StatusFile)) return;
@@ -501,7 +504,7 @@ namespace BrideBex
 					genericArgs.Append("--fingerprint ");
 					commandArgs.Append("--list-public-keys ");
 					if (!string.IsNullOrEmpty(KeyFilter))
-						genericArgs.AppendFormat("{0} ", QuoteArgument(KeyFilter));
+						commandArgs.AppendFormat("{0} ", QuoteArgument(KeyFilter));
 					break;
 				case Commands.ListSecretKeys:
 					genericArgs.Append("--fingerprint ");
@@ -683,6 +686,8 @@ namespace BrideBex
 			string arguments = BuildArguments();
 			LoggingMethod(@"Prozesscall: " + execPath + " " + arguments, cLogLevelDebug);
 
+			// A process of an earlier call is let go before the next one starts.
+			_process?.Dispose();
 			_process = new Process
 			               {
 			                   StartInfo =
@@ -887,9 +892,9 @@ namespace BrideBex
 		private int WaitForProcessExit(bool SuppressTimeoutMsgBox = false)
 		{
 			// Waits in rounds of ProcessTimeOutMilliseconds. While any process whose name contains
-			// "pinentry" runs, it keeps waiting, possibly without end. Otherwise the process is
-			// killed, both reader threads are aborted with reason "Timeout", and LastError holds
-			// the timeout text.
+			// "pinentry" runs, it keeps waiting, possibly without end. Otherwise, unless the user
+			// chooses to wait, the process is killed, both reader threads are aborted with reason
+			// "Timeout", and LastError holds the timeout text.
 			bool besiegen = true;
 
 			while (besiegen)
@@ -929,20 +934,27 @@ namespace BrideBex
 
 					if (!pinentryExists)
 					{
-						DialogResult result = DialogResult.No;
+						// The user is asked whether to abort the process: Yes kills it, No waits another
+						// round. A search is not asked and is aborted.
+						DialogResult result = DialogResult.Yes;
 						if (!SuppressTimeoutMsgBox)
-							MessageBox.Show(Properties.Resources.STR_PROCCESSTIMEOUT, Properties.Resources.STR_ERROR,
+							result = MessageBox.Show(Properties.Resources.STR_PROCCESSTIMEOUT, Properties.Resources.STR_ERROR,
 							                MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-						if (result != DialogResult.Yes)
+						if (result == DialogResult.Yes)
 						{
-							Output = string.Empty;
-							LastError = "Timed out after " + ProcessTimeOutMilliseconds.ToString(CultureInfo.InvariantCulture) + " milliseconds";
 							_process.Kill();
+							// ExitCode can only be read once the killed process has ended, and the
+							// timeout is reported once its readers no longer write their results.
+							_process.WaitForExit();
 							// Threads abschießen
 							if (_outputThread.IsAlive)
 								_outputThread.Abort("Timeout");
 							if (_errorThread.IsAlive)
 								_errorThread.Abort("Timeout");
+							_outputThread.Join(ProcessTimeOutMilliseconds);
+							_errorThread.Join(ProcessTimeOutMilliseconds);
+							Output = string.Empty;
+							LastError = "Timed out after " + ProcessTimeOutMilliseconds.ToString(CultureInfo.InvariantCulture) + " milliseconds";
 							LoggingMethod(LastError, cLogLevelError);
 							besiegen = false;
 						}
