@@ -150,6 +150,12 @@ namespace Security.Tests
             string settings = Html("/settings.aspx", Admin);
             Assert.Equal(new[] { "Everyone may do this", "Only Keyserver Administrators may do this", "Everyone may do this" }, Selected(settings));
             Assert.Contains("value=\"KeyserverAdmins\"", settings);
+            string kept;
+            using (var home = new GpgHome())
+            {
+                kept = home.MakeKey("Kim Kept <kim@kept.example>", "ed25519", "", "sign");
+                _server.AddKey(home.Gpg("--armor --export " + kept));
+            }
             try
             {
                 _server.PostBack("/settings.aspx", settings, Fields("TextBoxAdminGroup", "KeyserverAdmins",
@@ -162,6 +168,9 @@ namespace Security.Tests
                 Assert.Contains("<httpHandlers>", config);
 
                 Assert.Contains("failed because: Forbidden", _server.Text(_server.AddKey(new GpgHomeKey().Armor)));
+                // Delete for everyone, download for admins: a key others may not see is not theirs to delete.
+                Assert.Equal(HttpStatusCode.OK, _server.Post("/pks/delete?search=" + kept).StatusCode);
+                Assert.Equal(HttpStatusCode.OK, _server.Get("/pks/lookup?op=get&search=" + kept, Admin).StatusCode);
                 // Nor does a refused key reach the keyring while other requests come in.
                 using (var home = new GpgHome())
                 {
