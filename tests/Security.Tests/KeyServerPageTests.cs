@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Security.Tests
@@ -150,12 +151,8 @@ namespace Security.Tests
             string settings = Html("/settings.aspx", Admin);
             Assert.Equal(new[] { "Everyone may do this", "Only Keyserver Administrators may do this", "Everyone may do this" }, Selected(settings));
             Assert.Contains("value=\"KeyserverAdmins\"", settings);
-            string kept;
-            using (var home = new GpgHome())
-            {
-                kept = home.MakeKey("Kim Kept <kim@kept.example>", "ed25519", "", "sign");
-                _server.AddKey(home.Gpg("--armor --export " + kept));
-            }
+            var kept = new GpgHomeKey();
+            _server.AddKey(kept.Armor);
             try
             {
                 _server.PostBack("/settings.aspx", settings, Fields("TextBoxAdminGroup", "KeyserverAdmins",
@@ -169,20 +166,20 @@ namespace Security.Tests
 
                 Assert.Contains("failed because: Forbidden", _server.Text(_server.AddKey(new GpgHomeKey().Armor)));
                 // Delete for everyone, download for admins: a key others may not see is not theirs to delete.
-                Assert.Equal(HttpStatusCode.OK, _server.Post("/pks/delete?search=" + kept).StatusCode);
-                Assert.Equal(HttpStatusCode.OK, _server.Get("/pks/lookup?op=get&search=" + kept, Admin).StatusCode);
+                Assert.Equal(HttpStatusCode.OK, _server.Post("/pks/delete?search=" + kept.Fingerprint).StatusCode);
+                Assert.Equal(HttpStatusCode.OK, _server.Get("/pks/lookup?op=get&search=" + kept.Fingerprint, Admin).StatusCode);
                 // Nor does a refused key reach the keyring while other requests come in.
                 using (var home = new GpgHome())
                 {
-                    var requests = new List<System.Threading.Tasks.Task>();
+                    var requests = new List<Task>();
                     for (int i = 0; i < 8; i++)
                     {
                         string armor = home.Gpg("--armor --export " + home.MakeKey("Race " + i + " <race" + i + "@race.example>", "ed25519", "", "sign"));
-                        requests.Add(System.Threading.Tasks.Task.Run(() => _server.AddKey(armor)));
+                        requests.Add(Task.Run(() => _server.AddKey(armor)));
                         for (int j = 0; j < 5; j++)
-                            requests.Add(System.Threading.Tasks.Task.Run(() => _server.Get("/pks/lookup?op=index&options=mr&search=none")));
+                            requests.Add(Task.Run(() => _server.Get("/pks/lookup?op=index&options=mr&search=none")));
                     }
-                    System.Threading.Tasks.Task.WaitAll(requests.ToArray());
+                    Task.WaitAll(requests.ToArray());
                     Assert.Equal("info:1:0", _server.Text(_server.Get("/pks/lookup?op=index&options=mr&search=race.example", Admin)).Trim());
                 }
                 Assert.Equal(new[] { "This feature is turned off.", "Everyone may do this", "Only Keyserver Administrators may do this" }, Selected(Html("/settings.aspx", Admin)));
@@ -236,16 +233,17 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// A fresh key, armored.
+        /// A fresh key, armored, and its fingerprint.
         /// </summary>
         private sealed class GpgHomeKey
         {
             public string Armor { get; }
+            public string Fingerprint { get; }
 
             public GpgHomeKey()
             {
                 using (var home = new GpgHome())
-                    Armor = home.Gpg("--armor --export " + home.MakeKey("Rita Fresh <rita@fresh.example>"));
+                    Armor = home.Gpg("--armor --export " + (Fingerprint = home.MakeKey("Rita Fresh <rita@fresh.example>")));
             }
         }
     }

@@ -25,14 +25,15 @@ namespace Security.Tests
                 File.WriteAllText(file, "doc");
                 string signature = home.Gpg("--armor --output - --detach-sign " + file);
                 string message = home.Gpg("--armor --always-trust --recipient " + fpr + " --output - --encrypt " + file);
-                string revocation = File.ReadAllText(Path.Combine(home.Dir, "openpgp-revocs.d", fpr + ".rev")).Replace(":-----BEGIN", "-----BEGIN");
+                Func<string, string> revocationOf = f => File.ReadAllText(Path.Combine(home.Dir, "openpgp-revocs.d", f + ".rev")).Replace(":-----BEGIN", "-----BEGIN");
+                string revocation = revocationOf(fpr);
                 string binaryKey = Path.Combine(home.Dir, "key.gpg");
                 home.Gpg("--output " + binaryKey + " --export " + fpr);
                 string clearsigned = home.Gpg("--clearsign", "signed text\n");
                 // The revocation in the new packet format: tag 0xC2 and a one-octet length.
                 string edFpr = home.MakeKey("Ed New <ed@data.example>", "ed25519", "", "sign");
                 string revFile = Path.Combine(home.Dir, "ed.rev");
-                home.Gpg("--output " + revFile + " --dearmor", File.ReadAllText(Path.Combine(home.Dir, "openpgp-revocs.d", edFpr + ".rev")).Replace(":-----BEGIN", "-----BEGIN"));
+                home.Gpg("--output " + revFile + " --dearmor", revocationOf(edFpr));
                 byte[] rev = File.ReadAllBytes(revFile);
                 Assert.Equal(0x88, rev[0]);
                 rev[0] = 0xC2;

@@ -156,7 +156,7 @@ namespace PelreVel
                     if (UseInternalPacketParser)
                     {
                         var packetParser = new PGPWhitespaceFixer.PgpParserComplicated();
-                        string sContent = scontent = Encoding.ASCII.GetString(content);
+                        string sContent = scontent;
                         //check whether there are two armored blocks
                         var subject = Regex.Escape("-----BEGIN");
                         var subject2 = Regex.Escape("-----END");
