@@ -783,10 +783,7 @@ namespace BrideBex
 				_process.StandardInput.Close();
 			}
 
-			bool SuppressTimeoutMsgBox = false;
-			if (Command == Commands.SearchKeys)
-				SuppressTimeoutMsgBox = true;
-			Exitcode = WaitForProcessExit(SuppressTimeoutMsgBox);
+			Exitcode = WaitForProcessExit(Command == Commands.SearchKeys);
 			outputString = string.Empty;
 			// On success Output is returned. For SendKeys and Verify gpg writes its report to
 			// stderr, so stderr text is used when stdout is empty.
@@ -833,10 +830,10 @@ namespace BrideBex
 			// Data goes in 4096-byte chunks, e.g. 10000 bytes are written as 4096, 4096 and 1808.
 			byte[] buffer = new byte[4096];
 
-			int index;
-			while ((index = inputFileStream.Read(buffer, 0, buffer.Length)) != 0)
+			int bytesRead;
+			while ((bytesRead = inputFileStream.Read(buffer, 0, buffer.Length)) != 0)
 			{
-				output.Write(buffer, 0, index);
+				output.Write(buffer, 0, bytesRead);
 			}
 			// IMPORTANT! load the last buffer into the process
 			output.Flush();
@@ -895,14 +892,14 @@ namespace BrideBex
 			// "pinentry" runs, it keeps waiting, possibly without end. Otherwise, unless the user
 			// chooses to wait, the process is killed, both reader threads are aborted with reason
 			// "Timeout", and LastError holds the timeout text.
-			bool besiegen = true;
+			bool waiting = true;
 
-			while (besiegen)
+			while (waiting)
 			{
 				bool exited = _process.WaitForExit(ProcessTimeOutMilliseconds);
 				if (exited)
 				{
-					besiegen = false;
+					waiting = false;
 
 					// exit-event wird beim GPG-schließen nicht immer gesendet..
 					if (!_outputThread.Join(ProcessTimeOutMilliseconds))
@@ -956,7 +953,7 @@ namespace BrideBex
 							Output = string.Empty;
 							LastError = "Timed out after " + ProcessTimeOutMilliseconds.ToString(CultureInfo.InvariantCulture) + " milliseconds";
 							LoggingMethod(LastError, cLogLevelError);
-							besiegen = false;
+							waiting = false;
 						}
 					}
 				}
