@@ -498,13 +498,13 @@ namespace PelreVel
 		}
 
         /// <summary>
-        /// Returns the selected space-separated fields of the first line that contains seachString,
+        /// Returns the selected space-separated fields of the first line that contains searchString,
         /// or "" when the string is absent. Callers treat a non-empty result as "status present".
         /// </summary>
-        private static string EvalStatusInfoStr(string data, string seachString, int[] positions = null)
+        private static string EvalStatusInfoStr(string data, string searchString, int[] positions = null)
 		{
             InitResources();
-            int startIndex = data.IndexOf(seachString, StringComparison.Ordinal);
+            int startIndex = data.IndexOf(searchString, StringComparison.Ordinal);
 			if (startIndex <= -1)
 				return "";
 
@@ -712,15 +712,15 @@ namespace PelreVel
             if (string.IsNullOrEmpty(data))
                 return Properties.Resources.STR_DEFAULT_EVALSTATUSINFO_RETURN_STR;
 
-			int I;
+			int index;
 			string line;
-            if ((I = data.IndexOf(S_GOODSIG_SEARCH, StringComparison.Ordinal)) > -1 || (I = data.IndexOf(S_VALIDSIG_SEARCH, StringComparison.Ordinal)) > -1)
+            if ((index = data.IndexOf(S_GOODSIG_SEARCH, StringComparison.Ordinal)) > -1 || (index = data.IndexOf(S_VALIDSIG_SEARCH, StringComparison.Ordinal)) > -1)
 				outSigInfo = SignInfo.SignOK;
-            else if ((I = data.IndexOf(S_BADSIG_SEARCH, StringComparison.Ordinal)) > -1 ||
-					(I = data.IndexOf(S_ERRSIG_SEARCH, StringComparison.Ordinal)) > -1 ||
-					(I = data.IndexOf(S_EXPSIG_SEARCH, StringComparison.Ordinal)) > -1 ||
-					(I = data.IndexOf(S_EXPKEYSIG_SEARCH, StringComparison.Ordinal)) > -1 ||
-					(I = data.IndexOf(S_REVKEYSIG_SEARCH, StringComparison.Ordinal))>-1)
+            else if ((index = data.IndexOf(S_BADSIG_SEARCH, StringComparison.Ordinal)) > -1 ||
+					(index = data.IndexOf(S_ERRSIG_SEARCH, StringComparison.Ordinal)) > -1 ||
+					(index = data.IndexOf(S_EXPSIG_SEARCH, StringComparison.Ordinal)) > -1 ||
+					(index = data.IndexOf(S_EXPKEYSIG_SEARCH, StringComparison.Ordinal)) > -1 ||
+					(index = data.IndexOf(S_REVKEYSIG_SEARCH, StringComparison.Ordinal))>-1)
 				outSigInfo = SignInfo.SignBad;
 			
 			// NO_PUBKEY overrides a good or bad result with SignUnknown, because the signature
@@ -731,9 +731,9 @@ namespace PelreVel
 				outSigInfo = SignInfo.SignUnknown;
 			}
 		
-			if (I > -1)
+			if (index > -1)
 			{
-				line = FensatecString.GetLine(data, I);
+				line = FensatecString.GetLine(data, index);
 				// Takes the fields from position 2 on, that is the key ID and user ID after the
 				// status keyword. The text is appended to the signature message.
 				keyId = FensatecString.GetLineInfoSplited(line, new char[]{' '}, 2, 10);
@@ -768,9 +768,9 @@ namespace PelreVel
 			// encryption.
 			if ((outEncInfo == 0) && (outSigInfo == 0))
 			{
-				I = 0;
+				index = 0;
 				bool bAnyNotOK = true;
-				while ((I = data.IndexOf(S_INV_RECP_SEARCH, I, StringComparison.Ordinal)) > -1)
+				while ((index = data.IndexOf(S_INV_RECP_SEARCH, index, StringComparison.Ordinal)) > -1)
 				{
 					// bAnyNotOK is cleared as soon as any recipient was rejected. It stays true
 					// only when encryption failed without an INV_RECP line, and only then is the
@@ -779,7 +779,7 @@ namespace PelreVel
 					outEncInfo = EncryptionInfo.EncryptionFailed;
                     FensatecString.AddLine(ref info, S_ENCRYPTION_REPLIES[1]);
 					
-					line = FensatecString.GetLine(data, I);
+					line = FensatecString.GetLine(data, index);
 					string reasonCode = FensatecString.GetLineInfoSplited(line, new char[]{' '}, 2, 1);
 					string recipient = FensatecString.GetLineInfoSplited(line, new char[]{' '}, 3, 1);
 					int iReason;
@@ -790,7 +790,7 @@ namespace PelreVel
 					else
                         FensatecString.AddLine(ref info, S_ENCRYPTION_REPLIES[3] + ": " + reasonCode + " " + recipient);
 					
-					++I;
+					++index;
 				}
 				
 				if (data.Contains(S_BEGIN_ENCRYPTION_SEARCH))
@@ -1022,18 +1022,18 @@ namespace PelreVel
         {
             List<PrimaryKey> pkList = new List<PrimaryKey>();
             List<string> lines = FensatecString.GetLines(withColons, StringSplitOptions.RemoveEmptyEntries);
-            PrimaryPublicKey currentPulicKey = null;
+            PrimaryPublicKey currentPublicKey = null;
             PrimarySecretKey currentSecretKey = null;
             PrimaryKey currentPrimaryKey = null;
             Key currentKey = null;
             ISignable currentSignable = null;
             foreach (string line in lines)
             {
-                string[] pubLine = line.Split(':');
+                string[] fields = line.Split(':');
                 // Lines with fewer than two fields, such as "info:" headers, are skipped.
-                if (pubLine.Length >= 2)
+                if (fields.Length >= 2)
                 {
-                    string recordType = pubLine[0];
+                    string recordType = fields[0];
 
                     try
                     {
@@ -1041,18 +1041,18 @@ namespace PelreVel
                         {
                             case "pub":
                                 // If the key line is malformed, the following sub and uid lines
-                                // find currentPulicKey or currentKey as null and fail inside their
+                                // find currentPublicKey or currentKey as null and fail inside their
                                 // own try blocks, so the whole broken key is left out.
                                 try
                                 {
-                                    currentPulicKey = new PrimaryPublicKey(pubLine, searchKeys);
-                                    currentKey = currentPrimaryKey = currentPulicKey;
-                                    currentSignable = currentKey as PrimaryPublicKey;
-                                    pkList.Add(currentPulicKey as PrimaryKey);
+                                    currentPublicKey = new PrimaryPublicKey(fields, searchKeys);
+                                    currentKey = currentPrimaryKey = currentPublicKey;
+                                    currentSignable = currentPublicKey;
+                                    pkList.Add(currentPublicKey);
                                 }
                                 catch
                                 {
-                                    currentPulicKey = null;
+                                    currentPublicKey = null;
                                     currentKey = null;
                                     currentSignable = null;
                                 }
@@ -1061,11 +1061,11 @@ namespace PelreVel
                             case "sub":
                                 try
                                 {
-                                    currentKey = new PublicSubKey(pubLine, currentPulicKey);
+                                    currentKey = new PublicSubKey(fields, currentPublicKey);
                                     currentSignable = currentKey as PublicSubKey;
                                     // Throws when there is no valid preceding pub. The catch then
                                     // drops the subkey.
-                                    currentPulicKey.AddSubKey(currentKey as PublicSubKey);
+                                    currentPublicKey.AddSubKey(currentKey as PublicSubKey);
                                 }
                                 catch
                                 {
@@ -1076,9 +1076,9 @@ namespace PelreVel
                             case "sec":
                                 try
                                 {
-                                    currentSecretKey = new PrimarySecretKey(pubLine);
+                                    currentSecretKey = new PrimarySecretKey(fields);
                                     currentKey = currentPrimaryKey = currentSecretKey;
-                                    pkList.Add(currentSecretKey as PrimaryKey);
+                                    pkList.Add(currentSecretKey);
                                 }
                                 catch
                                 {
@@ -1090,7 +1090,7 @@ namespace PelreVel
                             case "ssb":
                                 try
                                 {
-                                    currentKey = new SecretSubKey(pubLine, currentSecretKey);
+                                    currentKey = new SecretSubKey(fields, currentSecretKey);
                                     currentSecretKey.AddSubKey(currentKey as SecretSubKey);
                                 }
                                 catch
@@ -1113,8 +1113,8 @@ namespace PelreVel
                                     int userIdIndex = (searchKeys ? 1 : 9);
                                     // 'o' is used when no validity is known, for every server
                                     // result and for empty validity fields.
-                                    KeyTrustLevel keyTrustLevel = (searchKeys || string.IsNullOrEmpty(pubLine[1]) ? (KeyTrustLevel)('o') : (KeyTrustLevel)pubLine[1][0]);
-                                    currentSignable = new UserID(pubLine[userIdIndex], keyTrustLevel);
+                                    KeyTrustLevel keyTrustLevel = (searchKeys || string.IsNullOrEmpty(fields[1]) ? (KeyTrustLevel)('o') : (KeyTrustLevel)fields[1][0]);
+                                    currentSignable = new UserID(fields[userIdIndex], keyTrustLevel);
                                     currentPrimaryKey.AddUserID(currentSignable as UserID);
                                 }
                                 catch (Exception ex) when (ex is ArgumentOutOfRangeException || ex is IndexOutOfRangeException || ex is FormatException)
@@ -1130,7 +1130,7 @@ namespace PelreVel
                                 try
                                 {
                                     if (currentKey != null)
-                                        currentKey.Fingerprint = pubLine[9];
+                                        currentKey.Fingerprint = fields[9];
                                 }
                                 catch (Exception ex) when (ex is ArgumentOutOfRangeException || ex is IndexOutOfRangeException)
                                 {
@@ -1149,7 +1149,7 @@ namespace PelreVel
                                     // Signatures attach to whatever was last signable: a public
                                     // primary key, a subkey or a user ID. Signature lines that
                                     // fail are skipped without changing currentKey.
-                                    currentKey = new Signature(pubLine, currentSignable);
+                                    currentKey = new Signature(fields, currentSignable);
                                     currentSignable.AddSignature(currentKey as Signature);
                                 }
                                 catch
@@ -1345,7 +1345,7 @@ namespace PelreVel
         {
             List<string> lines = FensatecString.GetLines(input);
             uint counter = 0;
-            bool b = false;
+            bool failed = false;
 
             try
             {
@@ -1367,7 +1367,7 @@ namespace PelreVel
                         }
                         if (!indexOfEmptyLine.HasValue)
                         {
-                            b = true;
+                            failed = true;
                             break;
                         }
 
@@ -1395,17 +1395,16 @@ namespace PelreVel
                         }
                         if (!indexOfSignatureEnd.HasValue)
                         {
-                            b = true;
+                            failed = true;
                             break;
                         }
-                        int count = i;
+                        int indexOfBegin = i;
                         // lines[i - 1] throws when the signature block starts at line 0. The outer
                         // catch then returns the input unchanged.
                         if (lines[i - 1] == string.Empty || lines[i - 1] == " ")
                         {
-                            count -= 1;
+                            indexOfBegin -= 1;
                         }
-                        int indexOfBegin = count;
 
                         lines.RemoveRange(indexOfBegin, indexOfSignatureEnd.Value - indexOfBegin + 1);
 
@@ -1426,9 +1425,9 @@ namespace PelreVel
             }
             catch
             {
-                b = true;
+                failed = true;
             }
-            if (b)
+            if (failed)
             {
                 return input;
             }
@@ -1803,15 +1802,14 @@ namespace PelreVel
             // The caching time is in minutes, and gpg expects seconds. The default of 5 minutes
             // gives --default-cache-ttl 300 and --max-cache-ttl 86400. A value of 0 means 24 hours
             // for both.
-            int mins = Math.Abs(GetPassphraseCachingTime());
-            mins = mins * 60;
-            if (mins == 0)
+            int seconds = Math.Abs(GetPassphraseCachingTime()) * 60;
+            if (seconds == 0)
             {
-                mins = 24 * 60 * 60; // 24h
+                seconds = 24 * 60 * 60; // 24h
             }
-            passphraseParameters.Add(string.Format(@"--default-cache-ttl {0}", mins));
+            passphraseParameters.Add(string.Format(@"--default-cache-ttl {0}", seconds));
             // max-cache-ttl is never below 24 hours, so it never cuts off the default TTL.
-            passphraseParameters.Add(string.Format(@"--max-cache-ttl {0}", Math.Max(mins, 24 * 60 * 60)));
+            passphraseParameters.Add(string.Format(@"--max-cache-ttl {0}", Math.Max(seconds, 24 * 60 * 60)));
             return passphraseParameters;
         }
 
@@ -1909,8 +1907,7 @@ namespace PelreVel
 				// 6 is the length of name=" including the opening quote.
 				retVal = retVal.Substring(retVal.IndexOf("name=") + 6); //  length of your underline part is 6
 
-				string rfn = retVal.Substring(0, retVal.IndexOf(@""""));   //end of "
-				retVal = rfn;
+				retVal = retVal.Substring(0, retVal.IndexOf(@""""));   //end of "
 				
 				List<byte> lst = new List<byte>();
 				int idx;
@@ -3327,7 +3324,7 @@ namespace PelreVel
         /// Checks before starting gpg that the key exists and is not revoked, because gpg's dialog
         /// would otherwise wait for answers this method does not send.
         /// </summary>
-        public static void SignPublicKey(string keyId, string keyToSighWith, bool local, ESignLevel signLevel)
+        public static void SignPublicKey(string keyId, string keyToSignWith, bool local, ESignLevel signLevel)
         {
             List<PrimaryKey> listPublicKeys = GnuPGKeyList.PublicKeys(keyId);
             if (listPublicKeys.Count == 0)
@@ -3339,7 +3336,7 @@ namespace PelreVel
             {
                 throw new GnuPGException("The key " + keyId + " has been revoked!");
             }
-            bool noUserId = listPublicKeys[0].AdditionalUserIDs.Count == 0;
+            bool singleUserId = listPublicKeys[0].AdditionalUserIDs.Count == 0;
            
             using (GnuPGWrapper gpgw = new GnuPGWrapper())
             {
@@ -3349,7 +3346,7 @@ namespace PelreVel
                 gpgw.GPGExecutable = gnuPGConf.GpgExecutable;
                 gpgw.HomeDir = gnuPGConf.GpgHomeDir;
                 gpgw.Passphrase = gnuPGConf.Passphrase;
-                gpgw.Originator = keyToSighWith;
+                gpgw.Originator = keyToSignWith;
                 gpgw.ProcessTimeOutMilliseconds = gnuPGConf.GpgTimeout;
                 gpgw.Command = local ? Commands.LocalSignKey : Commands.SignKey;
                 gpgw.Batch = false;
@@ -3358,7 +3355,7 @@ namespace PelreVel
                 string output;
                 try
                 {
-                    if (noUserId)
+                    if (singleUserId)
                     {
                         // Keys with several user IDs get an extra "y" first, to confirm signing
                         // all of them. The dialog order differs, so the answer lists must match
@@ -3380,13 +3377,13 @@ namespace PelreVel
                 {
                     FensatecLogger.LogException(ex);
                 }
-                string stLoggity = gpgw.LastStatusString;
-                EvalPassphraseInfo(stLoggity, true);
+                string statusLog = gpgw.LastStatusString;
+                EvalPassphraseInfo(statusLog, true);
                 // Success is judged by GOOD_PASSPHRASE, or by gpg's exit code where gpg 2 does not
                 // report it. Failure throws with the raw status log as the message.
-                string sOutput = EvalStatusInfoStr(stLoggity, "GOOD_PASSPHRASE");
+                string sOutput = EvalStatusInfoStr(statusLog, "GOOD_PASSPHRASE");
                 if (string.IsNullOrEmpty(sOutput) && gpgw.Exitcode != 0)
-                    throw new GnuPGException(stLoggity);
+                    throw new GnuPGException(statusLog);
                 GnuPGKeyList.SetPublicKeyListAsDirty();
             }
         }
@@ -3705,13 +3702,13 @@ namespace PelreVel
                     gpgw.OutputFile = rvPath;
                     string result;
                     gpgw.Execute(out result, 0, new[] { "", @"y", reasonCategory.ToString(), reason, "\ny" });
-                    string sLoggity = gpgw.LastStatusString;
-                    EvalPassphraseInfo(sLoggity, true);
+                    string statusLog = gpgw.LastStatusString;
+                    EvalPassphraseInfo(statusLog, true);
                     // As in SignPublicKey, failure (no GOOD_PASSPHRASE and a failing exit code)
                     // throws with the raw log.
-                    string sOutput = EvalStatusInfoStr(sLoggity, "GOOD_PASSPHRASE");
+                    string sOutput = EvalStatusInfoStr(statusLog, "GOOD_PASSPHRASE");
                     if (string.IsNullOrEmpty(sOutput) && gpgw.Exitcode != 0)
-                        throw new GnuPGException(sLoggity);
+                        throw new GnuPGException(statusLog);
                 }
             }
             return rvPath;

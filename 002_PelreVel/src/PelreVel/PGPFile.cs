@@ -124,7 +124,7 @@ namespace PelreVel
         /// <param name="content">clearsigned message or binary data</param>
         public PGPFile(byte[] content)
         {
-            string scontent = "";
+            string sContent = "";
             try
             {
                 //Binary data has to start with "1XXXXXXX" where X is either 0 or 1
@@ -152,20 +152,19 @@ namespace PelreVel
                 {
                     // The text is kept for the style check of signed messages, whichever parser lists
                     // the packets.
-                    scontent = Encoding.ASCII.GetString(content);
+                    sContent = Encoding.ASCII.GetString(content);
                     if (UseInternalPacketParser)
                     {
                         var packetParser = new PGPWhitespaceFixer.PgpParserComplicated();
-                        string sContent = scontent;
                         //check whether there are two armored blocks
-                        var subject = Regex.Escape("-----BEGIN");
-                        var subject2 = Regex.Escape("-----END");
-                        int matches1 = Regex.Matches(sContent, subject).Count;
-                        int matches2 = Regex.Matches(sContent, subject2).Count;
+                        var beginMarker = Regex.Escape("-----BEGIN");
+                        var endMarker = Regex.Escape("-----END");
+                        int beginCount = Regex.Matches(sContent, beginMarker).Count;
+                        int endCount = Regex.Matches(sContent, endMarker).Count;
                         // One BEGIN and one END line means a single armored block. A clearsigned
                         // message has two BEGIN and one END, so it takes the multi-block path
                         // below.
-                        if (matches1 + matches2 == 2)
+                        if (beginCount + endCount == 2)
                         {
                             //this is the normal path
                             var block = new PgpBlock();
@@ -179,7 +178,7 @@ namespace PelreVel
                             var data = new StringBuilder(sContent);
                             //begins of armor && ends of armor
                             var index = 0;
-                            for (var i = 0; i < matches1; i++)
+                            for (var i = 0; i < beginCount; i++)
                             {
                                 var beginofarmor = sContent.IndexOf("-----BEGIN", index);
                                 var endofarmor = sContent.IndexOf("-----END", index);
@@ -237,7 +236,7 @@ namespace PelreVel
             // Classification is skipped when nothing was listed, so the flags stay Unknown.
             if (_packetInfo != string.Empty && !_contentFlags.HasFlag(ContentFlags.Error))
             {
-                EvalContentInfo(scontent);
+                EvalContentInfo(sContent);
             }
         }
 

@@ -52,7 +52,6 @@ namespace PelreVel
         public PrimaryPublicKey(string[] data, bool searchKeys = false)
         {
             #region FieldNumberChecks
-            Signatures = new System.Collections.Generic.List<Signature>();
             AdditionalUserIDs = new List<UserID>();
             Signatures = new List<Signature>();
             SubKeys = new List<SubKey>();
@@ -72,7 +71,7 @@ namespace PelreVel
 
             if (data[0] != "pub")
                 throw new ArgumentException("This is not a primary public key");
-            int offsetA = searchKeys ? 6 : 1;
+            int fieldIndex = searchKeys ? 6 : 1;
 
 
             #region Trust
@@ -81,7 +80,7 @@ namespace PelreVel
                 // The trust field's first character is cast straight to the enum. An empty field
                 // throws, and that is reported as FormatException; a key server's empty flags
                 // field means no flag, read as unknown as the user IDs of search results are.
-                Trust = (KeyTrustLevel)(searchKeys && data[offsetA].Length == 0 ? 'o' : data[offsetA][0]);
+                Trust = (KeyTrustLevel)(searchKeys && data[fieldIndex].Length == 0 ? 'o' : data[fieldIndex][0]);
 
                 switch (Trust)
                 {
@@ -112,16 +111,16 @@ namespace PelreVel
             #endregion
 
             #region KeyLenght
-            offsetA = searchKeys ? 3 : 2;
-            KeyLength = short.Parse(data[offsetA]);
+            fieldIndex = searchKeys ? 3 : 2;
+            KeyLength = short.Parse(data[fieldIndex]);
             #endregion
             #region AlgorithmID
             if (searchKeys == false)
                 Algorithm = (Algorithm)int.Parse(data[3]);
             #endregion
             #region KeyID, ShortKeyID
-            offsetA = searchKeys ? 1 : 4;
-            LongKeyID = data[offsetA];
+            fieldIndex = searchKeys ? 1 : 4;
+            LongKeyID = data[fieldIndex];
             // Only 16-character IDs are accepted in normal listings; search results may give 8.
             // Longer values are cut down to their last 16 characters.
             if ((LongKeyID.Length < 8) || (searchKeys == false && LongKeyID.Length < 16))
@@ -133,17 +132,17 @@ namespace PelreVel
             #endregion
             #region Dates
 
-            offsetA = searchKeys ? 4 : 5;
-            CreateDate = StringToDateTime(data[offsetA], DateTimeKind.Utc);
-            offsetA = searchKeys ? 5 : 6;
+            fieldIndex = searchKeys ? 4 : 5;
+            CreateDate = StringToDateTime(data[fieldIndex], DateTimeKind.Utc);
+            fieldIndex = searchKeys ? 5 : 6;
             // An empty expiry field means the key never expires, stored as DateTime.MaxValue.
-            if (String.IsNullOrEmpty(data[offsetA]))
+            if (String.IsNullOrEmpty(data[fieldIndex]))
             {
                 ExpireDate = DateTime.MaxValue;
             }
             else
             {
-                ExpireDate = StringToDateTime(data[offsetA], DateTimeKind.Utc);
+                ExpireDate = StringToDateTime(data[fieldIndex], DateTimeKind.Utc);
             }
             #endregion
             if (searchKeys == false)

@@ -97,24 +97,23 @@ namespace PelreVel
                 if (curItem.Contains("revocation reason"))
                 {
                     int start = curItem.IndexOf("revocation reason") + "revocation reason".Length;
-                    // Despite the name, this is the index of "(", which ends the hex code and
-                    // starts the reason text.
-                    int lenght = curItem.IndexOf("(", start);
-                    int end = curItem.IndexOf("))", lenght);
+                    // The "(" ends the hex code and starts the reason text.
+                    int openParen = curItem.IndexOf("(", start);
+                    int end = curItem.IndexOf("))", openParen);
                     // The start position is taken from the untrimmed item, then applied to the
                     // trimmed item. This only lines up when the item has no leading spaces, which
                     // the Trim at the top of the loop ensures.
-                    string dummy = curItem.Trim().Substring(start, lenght - start).Trim().Replace("0x", "");
+                    string hexCode = curItem.Trim().Substring(start, openParen - start).Trim().Replace("0x", "");
 
                     uint res;
                     // A code that fails to parse gives 0 and is left unchecked. Only the low byte
                     // of the code is kept. The packet holds the OpenPGP code (1 superseded,
                     // 2 compromised), the enum gpg's menu order (1 compromised, 2 superseded).
-                    UInt32.TryParse(dummy, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out res);
+                    UInt32.TryParse(hexCode, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out res);
                     this.ReasonCategory = res == 1 ? ERevoReasonCategory.KeySuperseded : res == 2 ? ERevoReasonCategory.KeyCompromised : (ERevoReasonCategory)(byte)res;
                     // The reason text is taken from inside the parentheses, up to the "))" that
                     // ends it.
-                    this.Reason = curItem.Substring(lenght + 1, end - (lenght + 1));
+                    this.Reason = curItem.Substring(openParen + 1, end - (openParen + 1));
                     continue;
                 }
 

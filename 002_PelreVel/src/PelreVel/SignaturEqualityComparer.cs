@@ -20,7 +20,7 @@ namespace PelreVel
 
         public int GetHashCode(Signature signatur)
         {
-            return signatur.LongKeyID.GetHashCode().GetHashCode();
+            return signatur.LongKeyID.GetHashCode();
         }
 
         #endregion
