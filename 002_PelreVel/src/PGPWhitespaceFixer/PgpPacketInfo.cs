@@ -94,7 +94,7 @@ namespace PGPWhitespaceFixer {
 
                     // Compressed packets skip length decoding, so header and data lengths stay
                     // zero and only the algorithm byte after the tag is kept.
-                    if( _byPacketType == 0x8 ) { //COMPRESSED_PACKET
+                    if( _byPacketType == (byte)EPacketType.PKT_COMPRESSED ) {
                         _byCompressionType = byData[uiOffset + 1];
                     }
                     else {
@@ -116,24 +116,23 @@ namespace PGPWhitespaceFixer {
                         Buffer.BlockCopy( byData, (int)uiOffset, _byData, 0, (int)(_uiHeaderLength + _uiPacketLength) );
                     }
 
-                    if( _bValidPacket && _byPacketType == 0x02 ) { // SIGNATURE_PACKET
+                    if( _bValidPacket && _byPacketType == (byte)EPacketType.PKT_SIGNATURE ) {
                         int iVersion = GetSignatureVersion();
                         // The length-bytes code is -1 when unknown; the range checks below keep
                         // that case from reading outside the buffer.
-                        long lSigClassBase = (long)uiOffset + (int)GetNumberOfLengthBytes( byData, uiOffset );
+                        long lSigClassBase = uiOffset + (int)GetNumberOfLengthBytes( byData, uiOffset );
                         if( iVersion == 4 ) {
                             // For version 4 the signature class is the byte right after the
                             // version; 0x20 marks a key revocation.
                             if( lSigClassBase + 2 >= 0 && lSigClassBase + 2 < byData.Length && byData[lSigClassBase + 2] == 0x20 ) {
-                                // 0x66 (102) matches REVO_CERT and is shown as a signature with
-                                // class 0x20.
-                                _byPacketType = 0x66;//display rev certs for debugging purposes
+                                // Shown as a signature with class 0x20.
+                                _byPacketType = (byte)EPacketType.REVO_CERT;//display rev certs for debugging purposes
                             }
                         }else if( iVersion == 3 ) {
                             // Version 3 has a length byte before the class, so the class sits one
                             // byte further than in version 4.
                             if( lSigClassBase + 3 >= 0 && lSigClassBase + 3 < byData.Length && byData[lSigClassBase + 3] == 0x20 ) {
-                                _byPacketType = 0x66;//display rev certs for debugging purposes
+                                _byPacketType = (byte)EPacketType.REVO_CERT;//display rev certs for debugging purposes
                             }
                         } else {
                             // Any other version replaces the packet type with the version number
@@ -234,7 +233,8 @@ namespace PGPWhitespaceFixer {
                     _uiHeaderLength = 6;
                 } else { //partial lengths
                     byte byPacketType = GetPacketType( byData[uiOffset] );
-                    if( byPacketType != 0x0B && byPacketType != 0x09 && byPacketType != 0x12 && byPacketType != 0x08 ) {
+                    if( byPacketType != (byte)EPacketType.PKT_PLAINTEXT && byPacketType != (byte)EPacketType.PKT_ENCRYPTED &&
+                        byPacketType != (byte)EPacketType.PKT_ENCRYPTED_MDC && byPacketType != (byte)EPacketType.PKT_COMPRESSED ) {
                         bResult = false;
 
                     }

@@ -101,10 +101,8 @@ namespace PGPWhitespaceFixer
             // A colon at position 0 gives an empty key and is not a header.
             if (iIndex > 0)
             {
-                sKey = sLine.Substring(0, iIndex); ;
+                sKey = sLine.Substring(0, iIndex);
                 sValue = sLine.Substring(iIndex + 1);
-                sKey.Trim();
-                sValue.Trim();
                 bResult = true;
             }
             return bResult;
