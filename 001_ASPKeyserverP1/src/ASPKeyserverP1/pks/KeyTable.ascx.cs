@@ -75,11 +75,11 @@ namespace ASPKeyserverP1.pks
         static private TableHeaderRow GenerateVindexHeader()
         {
             var result = new TableHeaderRow();
-            string[] tmp = { "Fingerprint", "Length", "Algorithm", "UID",  "Created", "Expires", "Status" };
-            foreach (string i in tmp)
+            string[] headers = { "Fingerprint", "Length", "Algorithm", "UID",  "Created", "Expires", "Status" };
+            foreach (string header in headers)
             {
                 TableHeaderCell cell = new TableHeaderCell();
-                cell.Text = i;
+                cell.Text = header;
                 result.Cells.Add(cell);
             }
             return result;
@@ -276,11 +276,11 @@ namespace ASPKeyserverP1.pks
         static private TableHeaderRow GenerateSindexHeader()
         {
             var result = new TableHeaderRow();
-            string[] tmp = { "Status", "User", "Expires", "Verification Code", "" };
-            foreach (string i in tmp)
+            string[] headers = { "Status", "User", "Expires", "Verification Code", "" };
+            foreach (string header in headers)
             {
                 TableHeaderCell cell = new TableHeaderCell();
-                cell.Text = i;
+                cell.Text = header;
                 result.Cells.Add(cell);
             }
             return result;
@@ -306,26 +306,26 @@ namespace ASPKeyserverP1.pks
         {
             TableRow row = new TableRow();
             row.CssClass = "uidsimple";
-            TableCell idCell = new TableCell();
             //find status
-            TableCell status = KeyPageHelpers.CellForUid(uid, "/pks/details.aspx?search=" + parent.Fingerprint);
-            //find UID
-            TableCell userCell = new TableCell();
-            //find Created
             //no
-
+            TableCell statusCell = new TableCell();
+            //find UID
+            TableCell userCell = KeyPageHelpers.CellForUid(uid, "/pks/details.aspx?search=" + parent.Fingerprint);
             //find Expires
             //no
-            TableCell expirationDate = new TableCell();
-            //find KeyLength
+            TableCell expiresCell = new TableCell();
+            //find verification code
             //no
-            TableCell length = new TableCell();
+            TableCell codeCell = new TableCell();
+            //find download link
+            //no
+            TableCell downloadCell = new TableCell();
 
-            row.Cells.Add(idCell);
-            row.Cells.Add(status);
+            row.Cells.Add(statusCell);
             row.Cells.Add(userCell);
-            row.Cells.Add(expirationDate);
-            row.Cells.Add(length);
+            row.Cells.Add(expiresCell);
+            row.Cells.Add(codeCell);
+            row.Cells.Add(downloadCell);
             return row;
         }
 
@@ -340,7 +340,7 @@ namespace ASPKeyserverP1.pks
             //find UID
             TableCell user = KeyPageHelpers.CellForUid(primKey.UserID, "/pks/details.aspx?search=" + primKey.Fingerprint);
             //find Expires
-            TableCell created = KeyPageHelpers.CellForTimespan(DateTime.Now, primKey.ExpireDate);
+            TableCell expires = KeyPageHelpers.CellForTimespan(DateTime.Now, primKey.ExpireDate);
 
             //find verification code
             TableCell id = new TableCell();
@@ -353,7 +353,7 @@ namespace ASPKeyserverP1.pks
 
             row.Cells.Add(status);
             row.Cells.Add(user);
-            row.Cells.Add(created);
+            row.Cells.Add(expires);
             row.Cells.Add(id);
             row.Cells.Add(download);
 

@@ -66,7 +66,7 @@ namespace KeyServer.KeyStorage.Seperated
             return "%" + (search ?? "").ToLowerInvariant() + "%";
         }
 
-                private string ArmorOf(string fingerprint)
+        private string ArmorOf(string fingerprint)
         {
             return Query("SELECT armor FROM pgpkeys WHERE fingerprint = @fingerprint", fingerprint).Select(row => row[0]).FirstOrDefault();
         }
