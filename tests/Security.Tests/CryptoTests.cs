@@ -25,7 +25,7 @@ namespace Security.Tests
             return home;
         }
 
-        // L4: encrypt text to others, to oneself and signed.
+        // Encrypt text to others, to oneself and signed.
         [Fact]
         public void EncryptsTextForRecipients()
         {
@@ -49,7 +49,7 @@ namespace Security.Tests
             }
         }
 
-        // L4: files, armored and binary, signed or not, decrypted under their real name.
+        // Files, armored and binary, signed or not, decrypted under their real name.
         [Fact]
         public void EncryptsAndDecryptsFiles()
         {
@@ -81,7 +81,7 @@ namespace Security.Tests
             }
         }
 
-        // L4: DecryptFileShow hands the decrypted file to the desktop's opener (xdg-open, under
+        // DecryptFileShow hands the decrypted file to the desktop's opener (xdg-open, under
         // Xvfb), which starts the application associated with text files: here one that notes it.
         [Fact]
         public void DecryptFileShowOpensTheDecryptedFile()
@@ -110,7 +110,7 @@ namespace Security.Tests
             }
         }
 
-        // L5: clear-sign text, sign files, verify attached and detached signatures.
+        // Clear-sign text, sign files, verify attached and detached signatures.
         [Fact]
         public void SignsAndVerifies()
         {

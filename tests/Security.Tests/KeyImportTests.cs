@@ -9,7 +9,7 @@ namespace Security.Tests
     [Collection("gpg")]
     public class KeyImportTests
     {
-        // L3: import (new, unchanged, merged, secret), export and delete on a throwaway gpg home.
+        // Import (new, unchanged, merged, secret), export and delete on a throwaway gpg home.
         [Fact]
         public void ImportsExportsAndDeletesKeys()
         {

@@ -12,7 +12,7 @@ namespace Security.Tests
     [Collection("gpg")]
     public class KeyListingTests
     {
-        // L2: key listing on a throwaway gpg home.
+        // Key listing on a throwaway gpg home.
         [Fact]
         public void ListsKeysWithUserIdsSubkeysAndSignatures()
         {
@@ -99,7 +99,7 @@ namespace Security.Tests
             Assert.Empty(Parse(pubAndFpr)[0].GetAllEmailAddresses());
         }
 
-        // L2: key pairs are equal when one of short ID, fingerprint or mail is, and then hash alike.
+        // Key pairs are equal when one of short ID, fingerprint or mail is, and then hash alike.
         [Fact]
         public void KeyPairsAreEqualByAnyOneId()
         {

@@ -17,7 +17,7 @@ namespace Security.Tests
             _server = server;
         }
 
-        // L9: search, receive and send keys with this project's key server on 127.0.0.1.
+        // Search, receive and send keys with this project's key server on 127.0.0.1.
         [Fact]
         public void ExchangesKeysWithTheKeyServer()
         {
@@ -50,7 +50,7 @@ namespace Security.Tests
             return home.Gpg("--with-colons --fixed-list-mode --list-keys " + key);
         }
 
-        // L6: a generated pair lands in the caller's keyring with its passphrase and expiry.
+        // A generated pair lands in the caller's keyring with its passphrase and expiry.
         [Fact]
         public void GeneratesKeyPair()
         {
@@ -71,7 +71,7 @@ namespace Security.Tests
             }
         }
 
-        // L7: trust, sign (local and exportable), change passphrase, expiry, disable, enable, export secret key.
+        // Trust, sign (local and exportable), change passphrase, expiry, disable, enable, export secret key.
         [Fact]
         public void EditsKeys()
         {
@@ -117,7 +117,7 @@ namespace Security.Tests
             }
         }
 
-        // L8: revocation certificate, read and imported.
+        // Revocation certificate, read and imported.
         [Fact]
         public void RevokesKeys()
         {
@@ -156,7 +156,7 @@ namespace Security.Tests
             Assert.Throws<ArgumentException>(() => new RevokeCert(":public key packet:", "x"));
         }
 
-        // L10: keyring backup restores keys and owner trust into an empty home.
+        // Keyring backup restores keys and owner trust into an empty home.
         [Fact]
         public void BacksUpAndRestoresKeyring()
         {
@@ -186,7 +186,7 @@ namespace Security.Tests
             }
         }
 
-        // L12: gpg facts.
+        // gpg facts.
         [Fact]
         public void TellsGpgFacts()
         {
@@ -202,7 +202,7 @@ namespace Security.Tests
             }
         }
 
-        // L12: the agent, started with the caller's settings and closed; without a forced
+        // The agent, started with the caller's settings and closed; without a forced
         // restart the check asks WMI, which Mono lacks: gpg then starts its agent itself.
         [Fact]
         public void StartsAndClosesTheAgent()
@@ -231,7 +231,7 @@ namespace Security.Tests
                 return string.Join("\n", p.StandardOutput.ReadToEnd().Split('\n').Where(l => l.Contains(homeDir)));
         }
 
-        // L12: the display language of both libraries.
+        // The display language of both libraries.
         [Fact]
         public void SetsTheLibrariesCulture()
         {

@@ -17,7 +17,7 @@ namespace Security.Tests
 
         private string Keyserver => "--keyserver hkp://" + _server.BaseUrl.Substring(7) + " ";
 
-        // K5: gpg --send-keys reaches POST /pks/add, and the key is then found.
+        // gpg --send-keys reaches POST /pks/add, and the key is then found.
         [Fact]
         public void SendKeysAddsTheKey()
         {
@@ -35,7 +35,7 @@ namespace Security.Tests
             }
         }
 
-        // K3: the machine readable index.
+        // The machine readable index.
         [Fact]
         public void MachineReadableIndexListsKeyAndUserIds()
         {
@@ -54,7 +54,7 @@ namespace Security.Tests
             }
         }
 
-        // K4: gpg --recv-keys gets every matching key in one armored block; 404 when none.
+        // gpg --recv-keys gets every matching key in one armored block; 404 when none.
         [Fact]
         public void RecvKeysGetsTheKey()
         {
@@ -77,7 +77,7 @@ namespace Security.Tests
             }
         }
 
-        // K2: the readable index, short and verbose.
+        // The readable index, short and verbose.
         [Fact]
         public void ReadableIndexShowsTheKeyTable()
         {
@@ -101,7 +101,7 @@ namespace Security.Tests
             }
         }
 
-        // K12: web.config's levels through ADAuthorisationInfo: upload and download for everyone,
+        // web.config's levels through ADAuthorisationInfo: upload and download for everyone,
         // delete and listing all keys for admins only.
         [Fact]
         public void AnonymousMayUploadAndDownloadButNotDeleteOrListAll()
@@ -117,7 +117,7 @@ namespace Security.Tests
             }
         }
 
-        // K12: Lookup's dispatch and status codes.
+        // Lookup's dispatch and status codes.
         [Fact]
         public void LookupAnswersBadRequestsWithTheirStatusCodes()
         {

@@ -36,7 +36,7 @@ namespace Security.Tests
             return fields;
         }
 
-        // K1: the search form goes to /pks/lookup, short or verbose, exact or not.
+        // The search form goes to /pks/lookup, short or verbose, exact or not.
         [Fact]
         public void SearchFormGoesToLookup()
         {
@@ -48,7 +48,7 @@ namespace Security.Tests
             Assert.EndsWith("pks/lookup?op=index&search=bob", plain.Headers.Location.OriginalString);
         }
 
-        // K6: upload of one key shows its details, of several a line each, of no key the error label.
+        // Upload of one key shows its details, of several a line each, of no key the error label.
         [Fact]
         public void UploadTabAddsKeys()
         {
@@ -70,7 +70,7 @@ namespace Security.Tests
             }
         }
 
-        // K7: the details page with user IDs, signatures and Download.
+        // The details page with user IDs, signatures and Download.
         [Fact]
         public void DetailsShowUserIdsSignaturesAndDownload()
         {
@@ -94,7 +94,7 @@ namespace Security.Tests
             }
         }
 
-        // K8: Delete removes the key for an admin, not for others.
+        // Delete removes the key for an admin, not for others.
         [Fact]
         public void DeleteRemovesTheKeyForAdminsOnly()
         {
@@ -119,7 +119,7 @@ namespace Security.Tests
             }
         }
 
-        // K9: the Login link's challenge, then back to the page with the welcome.
+        // The Login link's challenge, then back to the page with the welcome.
         [Fact]
         public void SignInChallengesThenReturnsWelcomingAdmins()
         {
@@ -142,7 +142,7 @@ namespace Security.Tests
             Assert.Contains("Welcome, admin", _server.Text(_server.Send(request, null)));
         }
 
-        // K10: settings are saved to web.config and in force on the next request.
+        // Settings are saved to web.config and in force on the next request.
         [Fact]
         public void SettingsAreSavedAndInForce()
         {
@@ -200,7 +200,7 @@ namespace Security.Tests
             return selected.ToArray();
         }
 
-        // K11: Clear all keys empties the keyring.
+        // Clear all keys empties the keyring.
         [Fact]
         public void ClearKeysEmptiesTheKeyring()
         {
@@ -213,7 +213,7 @@ namespace Security.Tests
             Assert.Equal("info:1:0", _server.Text(_server.Get("/pks/lookup?op=index&options=mr&search=", Admin)).Trim());
         }
 
-        // K13: Home for everyone, Settings for admins, and "search all" for admins only.
+        // Home for everyone, Settings for admins, and "search all" for admins only.
         [Fact]
         public void NavigationAndAdminControlsFollowTheRole()
         {

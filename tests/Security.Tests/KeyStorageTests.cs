@@ -26,7 +26,7 @@ namespace Security.Tests
             return bin;
         }
 
-        // L1: SeperatedKeyManager over SqlKeystorage on a SQLite database.
+        // SeperatedKeyManager over SqlKeystorage on a SQLite database.
         [Fact]
         public void SeperatedKeyManagerKeepsKeysInSql()
         {
@@ -94,7 +94,7 @@ namespace Security.Tests
             }
         }
 
-        // L13: the typed list finds its items by type.
+        // The typed list finds its items by type.
         [Fact]
         public void MultiTypeListFindsItemsByType()
         {

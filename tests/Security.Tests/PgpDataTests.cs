@@ -11,7 +11,7 @@ namespace Security.Tests
     [Collection("gpg")]
     public class PgpDataTests
     {
-        // L11: PGPFile tells what a file or text holds, with gpg's and with its own packet parser.
+        // PGPFile tells what a file or text holds, with gpg's and with its own packet parser.
         [Fact]
         public void PgpFileTellsWhatDataHolds()
         {
@@ -75,7 +75,7 @@ namespace Security.Tests
             return block;
         }
 
-        // L11: the parsers repair an armored block whose whitespace was mangled and check its CRC.
+        // The parsers repair an armored block whose whitespace was mangled and check its CRC.
         [Fact]
         public void ParsersRepairMangledArmorAndCheckCrc()
         {
