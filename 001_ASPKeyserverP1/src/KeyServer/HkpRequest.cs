@@ -55,6 +55,14 @@ namespace KeyServer
         }
 
         /// <summary>
+        /// The search without the "0x" that HKP clients put before key IDs.
+        /// </summary>
+        public string SearchWithoutHexPrefix
+        {
+            get { return Search.StartsWith("0x") ? Search.Substring(2) : Search; }
+        }
+
+        /// <summary>
         /// Whether the search names the key exactly: its primary user ID, mail address, key IDs or fingerprint.
         /// </summary>
         public bool MatchesExactly(PrimaryKey key)

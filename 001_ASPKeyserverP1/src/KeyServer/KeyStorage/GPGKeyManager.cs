@@ -114,11 +114,7 @@ namespace KeyServer.KeyStorage
 
         public Tuple<string, List<Tuple<PrimaryKey, OpResult>>> Get(HkpRequest request)
         {
-            string key;
-            if (request.Search.StartsWith("0x"))
-                key = request.Search.Substring(2);
-            else
-                key = request.Search;
+            string key = request.SearchWithoutHexPrefix;
 
             rwLock.EnterReadLock();
             try

@@ -30,8 +30,7 @@ namespace KeyServer.KeyStorage.Seperated
 
         public Tuple<string, List<Tuple<PrimaryKey, OpResult>>> Get(HkpRequest request)
         {
-            string search = request.Search.StartsWith("0x") ? request.Search.Substring(2) : request.Search;
-            List<string> armors = Storage.Find(search);
+            List<string> armors = Storage.Find(request.SearchWithoutHexPrefix);
             if (armors.Count == 0)
                 return null;
             List<Tuple<PrimaryKey, OpResult>> keys = ParseAll(armors).ConvertAll(key => new Tuple<PrimaryKey, OpResult>(key, OpResult.Success));
