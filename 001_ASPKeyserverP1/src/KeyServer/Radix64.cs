@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using PelreVel;
 
 namespace KeyServer
 {
@@ -10,7 +11,6 @@ namespace KeyServer
     /// </summary>
     public static class Radix64
     {
-        private const string PublicKeyHeader = "-----BEGIN PGP PUBLIC KEY BLOCK-----";
         private const string PublicKeyFooter = "-----END PGP PUBLIC KEY BLOCK-----";
 
         /// <summary>
@@ -58,7 +58,7 @@ namespace KeyServer
         public static string PublicKeyArmor(byte[] packets)
         {
             StringBuilder builder = new StringBuilder();
-            builder.Append(PublicKeyHeader).Append("\n\n");
+            builder.Append(GnuPG.GPG_PUBLICKEY_HEADER).Append("\n\n");
             string base64 = Convert.ToBase64String(packets);
             for (int i = 0; i < base64.Length; i += 64)
                 builder.Append(base64.Substring(i, Math.Min(64, base64.Length - i))).Append("\n");
